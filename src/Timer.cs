@@ -9,12 +9,8 @@ namespace Ceville
         long last;
         long frequency;
         #region Declarations
-        [DllImport( "Kernel32.dll" )]
-        [SuppressUnmanagedCodeSecurity]
-        public static extern bool QueryPerformanceCounter(out long perfcount);
-        [DllImport("Kernel32.dll")]
-        [SuppressUnmanagedCodeSecurity]
-        private static extern bool QueryPerformanceFrequency(out long freq);
+        public static bool QueryPerformanceCounter(out long perfcount) { perfcount = System.Diagnostics.Stopwatch.GetTimestamp(); return true; }
+        private static bool QueryPerformanceFrequency(out long freq) { freq = System.Diagnostics.Stopwatch.Frequency; return true; }
         #endregion
         /// <summary>
         /// Takes the starting count here, so the first GetElapsed measures from construction.
