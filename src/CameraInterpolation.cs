@@ -343,10 +343,10 @@ namespace Ceville
                             dst.WriteLine("        {");
 
                             PythonDictionary cameras = subsetup["cameras"] as PythonDictionary;
-                            List cams = cameras.keys();
+                            PythonList cams = new PythonList(Python.CODE_CONTEXT, cameras.keys());
                             // Sorting the keys makes repeated saves write cameras in the same
                             // order.
-                            cams.sort(Python.CODE_CONTEXT);
+                            cams.sort(Python.CODE_CONTEXT, new Dictionary<string, object>());
 
                             foreach (object camId in cams)
                             {
@@ -614,7 +614,7 @@ namespace Ceville
                 newSubsetup = manualSubSetup;
                 // A manual subsetup always uses its first quad, whatever the position. Outside
                 // that quad, CalcParameters clamps the blend weights to its edges.
-                newQuad = (PythonTuple)((PythonDictionary)manualSubSetup["quads"]).keys()[0];
+                newQuad = (PythonTuple)System.Linq.Enumerable.First(((PythonDictionary)manualSubSetup["quads"]).keys());
             }
             else
                 foreach (PythonDictionary ss in (PythonTuple)setup["subsetups"])

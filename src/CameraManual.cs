@@ -1,6 +1,6 @@
 using System;
 using Mogre;
-using Environment=Ceville.Data.Environment;
+using Math = System.Math;
 
 namespace Ceville
 {

@@ -32,7 +32,7 @@ namespace Ceville
             statuses = Python.Instance.scope.GetVariable<PythonDictionary>("status");
             boxes = Python.Instance.scope.GetVariable<PythonDictionary>("boxes");
             interactions = Python.Instance.scope.GetVariable<PythonDictionary>("interactions");
-            combinations = (PythonDictionary)(Python.Instance.scope.GetVariable<OldInstance>("combinations").__getattribute__(Python.CODE_CONTEXT, "items"));
+            combinations = (PythonDictionary)(PythonOps.GetBoundAttr(Python.CODE_CONTEXT, Python.Instance.scope.GetVariable<object>("combinations"), "items"));
         }
 
         /// <summary>

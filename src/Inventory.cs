@@ -3,7 +3,6 @@ using System;
 using System.Windows.Forms;
 using Mogre;
 using System.Collections.Generic;
-using Ceville.Data;
 using Math = System.Math;
 
 namespace Ceville
@@ -176,7 +175,7 @@ namespace Ceville
 
                 // This is the vertical anchor of the whole GUI. It is -37 at the top; otherwise,
                 // at height 768, it is 768 - 256 + 37 = 549.
-                top = Config.Bool ["gui", "is_top", false] ? -37 : Config.Int ["graphic", "height", 768] - 256 + 37;
+                top = Data.Config.Bool ["gui", "is_top", false] ? -37 : Data.Config.Int ["graphic", "height", 768] - 256 + 37;
 
                 // remove IGui - which is added
                 // by default in the constructor
@@ -260,7 +259,7 @@ namespace Ceville
                 // Screen width sets how many slots fit. Integer division truncates toward zero, so
                 // a negative quotient rounds up. At width 1024, (1024 - 2043) / 81 = -12, which
                 // gives 10 slots. At width 1920, -123 / 81 = -1, which gives 21 slots.
-                maxDisplayedItems = (Config.Int ["graphic", "width", 1024] - BAR_LEFT - BAR_PIXEL_WIDTH + BAR_OFFSET_LEFT) / (BAR_ITEM_WIDTH + 1) + BAR_ITEM_COUNT;
+                maxDisplayedItems = (Data.Config.Int ["graphic", "width", 1024] - BAR_LEFT - BAR_PIXEL_WIDTH + BAR_OFFSET_LEFT) / (BAR_ITEM_WIDTH + 1) + BAR_ITEM_COUNT;
                 if (maxDisplayedItems > BAR_ITEM_COUNT)
                 {
                     maxDisplayedItems = BAR_ITEM_COUNT;

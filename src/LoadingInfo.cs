@@ -69,6 +69,14 @@ namespace Ceville {
 			bar.Left = -width / 2;
 		}
 		
+		/// <summary>
+		/// Moves the bar to a stage: stage n (from 0) of the enum fills (n + 1) / count of it, so
+		/// the stages of a savegame's load fill it from left to right.
+		/// </summary>
+		public void SetState(State state) {
+			SetPercent(((int)state + 1) / (float)Enum.GetValues(typeof(State)).Length);
+		}
+
 		public string Text {
 			set {
                 text.Caption = value;

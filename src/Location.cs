@@ -77,7 +77,7 @@ namespace Ceville {
             name = locationName;
 
             MainClass.SetLoadingState(locationName == "shared" || locationName == "menu_scene" ?
-                LoadingInfo.State.Loading : LoadingInfo.State.Scripting);
+                LoadingInfo.State.LoadSharedResources : LoadingInfo.State.LoadLocationResources);
 
             Ogre.Instance.LoadResourceGroup(locationName);
             if (locationName.Equals("menu") || locationName.Equals("shared") || locationName.Equals("test") || locationName.Equals("menu_scene"))
@@ -1092,7 +1092,7 @@ namespace Ceville {
             location.Pathfinder.CurrentContextConfiguration = (List<KeyValuePair<string, string>>)bf.Deserialize(ms);
             // Python-Data de-serialization (add slots here)
             Python.Instance.Set("team", bf.Deserialize(ms));
-            Python.Instance.Call("SetActSettingsData", Python.Instance.Get<IronPython.Runtime.Types.OldInstance>("data"), bf.Deserialize(ms));
+            Python.Instance.Call("SetActSettingsData", Python.Instance.Get<object>("data"), bf.Deserialize(ms));
             object triggerAreas = bf.Deserialize(ms);
             object triggers = bf.Deserialize(ms);
             Python.Instance.Call("SetTriggerData", "Actions", triggerAreas, triggers);
@@ -1142,7 +1142,7 @@ namespace Ceville {
             bf.Serialize(ms, Pathfinder.CurrentContextConfiguration);
             // Python-Data serialization (add slots here)
             bf.Serialize(ms, Python.Instance.Get<string>("team"));
-            object dataContextFieldStorage = Python.Instance.Get<IronPython.Runtime.Types.OldInstance>("data").__getattribute__(Python.CODE_CONTEXT, "__dict__");
+            object dataContextFieldStorage = IronPython.Runtime.Operations.PythonOps.GetBoundAttr(Python.CODE_CONTEXT, Python.Instance.Get<object>("data"), "__dict__");
             bf.Serialize(ms, dataContextFieldStorage);
             bf.Serialize(ms, Python.Instance.Get<object>("triggerAreas", "Actions"));
             bf.Serialize(ms, Python.Instance.Get<object>("triggers", "Actions"));

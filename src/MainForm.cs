@@ -25,7 +25,7 @@ namespace Ceville
 		const int VK_SNAPSHOT = 0x2C;
 		
 		#region Windows forms designer content
-		Video video;
+		Microsoft.DirectX.AudioVideoPlayback.Video video;
 		Panel panel;
 		Panel backgroundPanel;
 		
@@ -204,7 +204,7 @@ namespace Ceville
 				Focus();
 				int clientWidth = Data.Config.Int["graphic", "width", 1024];
 				int clientHeight = Data.Config.Int["graphic", "height", 768];
-				video = new Video(filename);
+				video = new Microsoft.DirectX.AudioVideoPlayback.Video(filename);
 				// Ending stops the video, which makes video.Playing false and ends the loop below.
 				video.Ending += StopVideo;  //stop video when finished
 				video.Owner = panel;

@@ -1,5 +1,6 @@
 using System;
 using Mogre;
+using Math = System.Math;
 using Ceville.GameObjects;
 
 namespace Ceville
@@ -333,7 +334,7 @@ namespace Ceville
         {
             if (shadowMaterial == null)
                 return;
-            Ogre.SetColour(shadowMaterial, new ColourValue(r, g, b, a));
+            Ogre.SetColour(shadowMaterial, new ColourValue(r, g, b, a), null);
         }
 
         #region IFacet Member

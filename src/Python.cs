@@ -5,7 +5,6 @@ using Microsoft.Scripting.Hosting;
 using IronPython.Hosting;
 using Microsoft.Scripting.Runtime;
 using Microsoft.Scripting;
-using Microsoft.Scripting.Compiler;
 using Microsoft.Scripting.Utils;
 using IronPython.Runtime;
 using IronPython.Runtime.Types;
@@ -80,16 +79,16 @@ namespace Ceville
         internal void init()
         {
             scope = python.CreateScope();
-            codeContext = python.GetCodeContext(scope);
+            codeContext = DefaultContext.Default;
             var lc = python.Runtime.Setup.Options;
 
             // __main__ has to run before the Trampoline lookup below, because that lookup expects
             // a module named Trampoline in the scope.
             main.Execute(scope);
 
-            Microsoft.Scripting.Runtime.Scope trampoline = scope.GetVariable<Microsoft.Scripting.Runtime.Scope>("Trampoline");
-            OldClass trampolineClass = (OldClass)trampoline.Dict.SymbolAttributes[SymbolTable.StringToId("Trampoline")];
-            trampolineAdvance = (PythonFunction)trampolineClass.__dict__.get("Advance");
+            PythonModule trampoline = scope.GetVariable<PythonModule>("Trampoline");
+            PythonType trampolineClass = (PythonType)trampoline.Get__dict__()["Trampoline"];
+            trampolineAdvance = (PythonFunction)trampolineClass.__getattribute__(codeContext, "Advance");
         }
 
         internal void postinit()
@@ -236,12 +235,12 @@ namespace Ceville
         /// </summary>
         internal void Advance(float time)
         {
-        	Microsoft.Scripting.Runtime.Scope trampoline = scope.GetVariable<Microsoft.Scripting.Runtime.Scope>("Trampoline");
-            OldClass trampolineClass = (OldClass)trampoline.Dict.SymbolAttributes[SymbolTable.StringToId("Trampoline")];
-            trampolineAdvance = (PythonFunction)trampolineClass.__dict__.get("Advance");
+        	PythonModule trampoline = scope.GetVariable<PythonModule>("Trampoline");
+            PythonType trampolineClass = (PythonType)trampoline.Get__dict__()["Trampoline"];
+            trampolineAdvance = (PythonFunction)trampolineClass.__getattribute__(codeContext, "Advance");
             try
             {
-                trampolineAdvance.__call__(CODE_CONTEXT, scope.GetVariable<OldInstance>("actions"), time);
+                trampolineAdvance.__call__(CODE_CONTEXT, scope.GetVariable<object>("actions"), time);
             }
             catch (Exception error)
             {
@@ -255,7 +254,7 @@ namespace Ceville
         /// </summary>
         internal void FastForward(PythonGenerator generator)
         {
-            trampolineAdvance.__call__(CODE_CONTEXT, scope.GetVariable<OldInstance>("actions"), float.PositiveInfinity, generator);
+            trampolineAdvance.__call__(CODE_CONTEXT, scope.GetVariable<object>("actions"), float.PositiveInfinity, generator);
         }
 
         internal PythonGenerator Schedule(string generatorName, params object[] args)
@@ -319,8 +318,8 @@ namespace Ceville
             object f = null;
             if (functionModule != null && functionModule.Length > 0)
             {
-                Microsoft.Scripting.Runtime.Scope module = scope.GetVariable<Microsoft.Scripting.Runtime.Scope>(functionModule);
-                if (!module.Dict.SymbolAttributes.TryGetValue(SymbolTable.StringToId(functionName), out f))
+                PythonModule module = scope.GetVariable<PythonModule>(functionModule);
+                if (!module.Get__dict__().TryGetValue(functionName, out f))
                     f = null;
             }
             else
@@ -346,8 +345,8 @@ namespace Ceville
         {
             if (variableModule != null)
             {
-                Microsoft.Scripting.Runtime.Scope module = scope.GetVariable<Microsoft.Scripting.Runtime.Scope>(variableModule);
-                return (T)module.Dict.SymbolAttributes[SymbolTable.StringToId(variableName)];
+                PythonModule module = scope.GetVariable<PythonModule>(variableModule);
+                return (T)module.Get__dict__()[variableName];
             }
             return scope.GetVariable<T>(variableName);
         }
@@ -464,7 +463,7 @@ namespace Ceville
                         object o;
                         try
                         {
-                            o = scope.GetVariable<object>("_");
+                            o = IronPython.Hosting.Python.GetBuiltinModule(python).GetVariable<object>("_");
                         }
                         catch (Exception) { o = null; }
                         // A generator or action left in "_" is scheduled, and "_" is removed so
@@ -473,7 +472,7 @@ namespace Ceville
                         {
                             python.Runtime.IO.OutputWriter.WriteLine("Autoexecuting generator ...");
                             Call("Schedule", o);
-                            scope.RemoveVariable("_");
+                            IronPython.Hosting.Python.GetBuiltinModule(python).RemoveVariable("_");
                         }
                     }
                     catch (Exception e)

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Ceville.Loader;
 using Mogre;
 using Ceville.Sound;
 using Ceville.GameObjects;
-using Ceville.GameActions;
 
 namespace Ceville
 {

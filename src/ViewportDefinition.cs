@@ -1,7 +1,5 @@
 using Mogre;
-using Ceville.System;
 using Ceville.GameObjects;
-using Ceville.Engine;
 
 namespace Ceville {
     /// <summary>

@@ -802,7 +802,7 @@ namespace Ceville.Actions
 							if (o is string && (o as string) == "$FIRSTHIT$") {
 								acceptFirstHit = true;
 							} else {
-								var usedBoxes = (List)interactionManager.usedOptions.get(interactionBaseId);
+								var usedBoxes = (PythonList)interactionManager.usedOptions.get(interactionBaseId);
 								if (o is string) {
 									// Plain string options disappear once chosen under this base
 									// id. Dictionary options disappear too unless they set
@@ -1357,9 +1357,9 @@ namespace Ceville.Actions
 		#region python interface
 
 		public void SelectBox(string boxId) {
-			var usedBoxes = (List)interactionManager.usedOptions.get(interactionBaseId);
+			var usedBoxes = (PythonList)interactionManager.usedOptions.get(interactionBaseId);
 			if (usedBoxes == null) {
-				interactionManager.usedOptions[interactionBaseId] = usedBoxes = new List();
+				interactionManager.usedOptions[interactionBaseId] = usedBoxes = new PythonList();
 			}
 			if (!usedBoxes.__contains__(boxId)) {
 				usedBoxes.append(boxId);
@@ -1459,7 +1459,7 @@ namespace Ceville.Actions
 					string lineCamera;
 					// An explicit "camera" key wins even when it is None, which shows no line
 					// camera. Otherwise the speaker's default camera applies.
-					if (line.has_key("camera")) {
+					if (line.__contains__("camera")) {
 						lineCamera = (string)line.get("camera");
 					} else if (!characterCameras.TryGetValue(characterWithCam, out lineCamera)) {
 						lineCamera = null;
@@ -1582,11 +1582,11 @@ namespace Ceville.Actions
 						foreach (string s in observee.keys()) {
 							var observerOrObservers = observee.get(s);
 							if (observerOrObservers is string) {
-								SetFixation((string)InteractionManager.Interactable.ReplaceMagicVariables(observerOrObservers, false, id, useWith, isBackgroundInteraction), true, false, s);
+								SetFixation((string)InteractionManager.Interactable.ReplaceMagicVariables(observerOrObservers, false, id, useWith, isBackgroundInteraction, lineid), true, false, s);
 							} else if (observerOrObservers is PythonTuple) {
 								foreach (string ss in observerOrObservers as PythonTuple) {
-									var sss = (string)InteractionManager.Interactable.ReplaceMagicVariables(ss, false, id, useWith, isBackgroundInteraction);
-									var ssss = (string)InteractionManager.Interactable.ReplaceMagicVariables(s, false, id, useWith, isBackgroundInteraction);
+									var sss = (string)InteractionManager.Interactable.ReplaceMagicVariables(ss, false, id, useWith, isBackgroundInteraction, lineid);
+									var ssss = (string)InteractionManager.Interactable.ReplaceMagicVariables(s, false, id, useWith, isBackgroundInteraction, lineid);
 									SetFixation(sss, true, false, ssss);
 								}
 							} else {

@@ -31,6 +31,12 @@ namespace Ceville.Actions
         private static Random RAND = new Random();
 
         /// <summary>
+        /// The move type of each character that a move changed at its end (e.g. limping). A move
+        /// given no animation uses it, or "walk".
+        /// </summary>
+        private static Dictionary<string, string> moveTypes = new Dictionary<string, string>();
+
+        /// <summary>
         /// Given a walkable ground, this method will return the filename of the file to play for the walking sound for a given character.
         /// </summary>
         /// <param name="pWalkableType">The type of ground the character is walking on.</param>
@@ -110,6 +116,7 @@ namespace Ceville.Actions
         private string pathfinderContext;
         private Quaternion front;
         private WalkableGroundType? groundType;
+        private string movetypeAfter;
 
         // object references
         private IWorldpositionFacet posFac;
@@ -132,7 +139,7 @@ namespace Ceville.Actions
 
         // action references
         private Turn initialTurn, exitialTurn;
-        private List triggerAreas;
+        private PythonList triggerAreas;
         private PythonGenerator actionPlayer;
 
         #endregion
@@ -149,7 +156,7 @@ namespace Ceville.Actions
         /// radius 2 stops 5 units from the look-at point.
         /// </summary>
         public Move(string id, string approach)
-            : this(id, GameObject.Get(approach).GetFacet<IWorldpositionFacet>().LookAtPoint, null, null, null, GameObject.Get(approach).GetFacet<IWorldpositionFacet>().Radius + DEFAULT_APPROACH_DISTANCE, null, null, null, null, null, null, null, null, null)
+            : this(id, GameObject.Get(approach).GetFacet<IWorldpositionFacet>().LookAtPoint, null, null, null, GameObject.Get(approach).GetFacet<IWorldpositionFacet>().Radius + DEFAULT_APPROACH_DISTANCE, null, null, null, respectTriggerAreas: null, null, null, null, null, null)
         {
             // Replaces the list set by the chained constructor. It is used only by ToString.
             constructorParameters = new object[] { id, approach };
@@ -158,21 +165,22 @@ namespace Ceville.Actions
         }
 
         public Move(string id, Vector3 pos)
-            : this(id, pos, null, null, null, null, null, null, null, null, null, null, null, null, null)
+            : this(id, pos, null, null, null, null, null, null, null, respectTriggerAreas: null, null, null, null, null, null)
         {
             constructorParameters = new object[] { id, pos };
         }
 
         public Move(string id, Vector3 pos, Quaternion quat)
-            : this(id, pos, null, null, null, null, null, null, quat, null, null, null, null, null, null)
+            : this(id, pos, null, null, null, null, null, null, quat, respectTriggerAreas: null, null, null, null, null, null)
         {
             constructorParameters = new object[] { id, pos, quat };
         }
 
-        public Move(string id, Vector3 pos, [Optional] string animation, [Optional] float? speed, [Optional] bool? respectBounds, [Optional] float? keepDistance, [Optional] bool? distanceIsToActualPath, [Optional] bool? fadeOut, [Optional] Quaternion? quat, [Optional] string context, [Optional] Quaternion? front, [Optional] float? angle, [Optional] float? animationSpeed, [Optional] WalkableGroundType? groundType)
+        public Move(string id, Vector3 pos, [Optional] string animation, [Optional] float? speed, [Optional] bool? respectBounds, [Optional] float? keepDistance, [Optional] bool? distanceIsToActualPath, [Optional] bool? fadeOut, [Optional] Quaternion? quat, [Optional] string context, [Optional] Quaternion? front, [Optional] float? angle, [Optional] float? animationSpeed, [Optional] WalkableGroundType? groundType, [Optional] string movetypeAfter)
             : this(id, pos, animation, speed, respectBounds, keepDistance, distanceIsToActualPath, fadeOut, quat, null, context, front, angle, animationSpeed, groundType)
         {
             constructorParameters = new object[] { id, pos, animation, speed, respectBounds, keepDistance, distanceIsToActualPath, fadeOut, quat, context, front, angle, animationSpeed, groundType };
+            this.movetypeAfter = movetypeAfter;
         }
 
         private float previousVelocity = -1;
@@ -191,7 +199,7 @@ namespace Ceville.Actions
             endOrientation = quat ?? (angle == null ? null : (Quaternion?)new Quaternion(new Radian(new Degree(angle.Value)), Vector3.UNIT_Y));
             this.keepDistance = keepDistance ?? 0f;
             this.distanceIsToActualPath = distanceIsToActualPath ?? false;
-            this.animationName = animation ?? "walk";
+            this.animationName = animation ?? GetMoveType(id);
             // Speed comes from the argument, then moveSpeeds[id][animation] in the Python
             // "Actions" scope, then DEFAULT_MOVE_SPEED.
             this.characterSpeed = speed ?? this.GetCharacterMoveSpeed(id, this.animationName) ?? DEFAULT_MOVE_SPEED;
@@ -245,7 +253,7 @@ namespace Ceville.Actions
 
             this.points = points;
             this.endOrientation = quat;
-            this.animationName = animation ?? "walk";
+            this.animationName = animation ?? GetMoveType(id);
             this.characterSpeed = speed ?? this.GetCharacterMoveSpeed(id, this.animationName) ?? DEFAULT_MOVE_SPEED;
             this.fadeOutAnimation = fadeOut ?? true;
             this.front = front ?? Quaternion.IDENTITY;
@@ -279,7 +287,7 @@ namespace Ceville.Actions
             }
 
             // This is the live Python list, so removals at stage 3 affect every later Move.
-            triggerAreas = Python.Instance.Get<List>("triggerAreas", "Actions");
+            triggerAreas = Python.Instance.Get<PythonList>("triggerAreas", "Actions");
             Vector3 startTangent = path.GetStartTangent();
             initialTurn = new Turn(id, new Vector2(startTangent.x, startTangent.z), front, animationName);
         }
@@ -323,6 +331,12 @@ namespace Ceville.Actions
                 // front is multiplied onto every look rotation to apply the model's facing offset.
                 return Turn.GetNormalizedLookatQuaternion(new Vector2(tangent.x, tangent.z)) * front;
             }
+        }
+
+        private static string GetMoveType(string id)
+        {
+            string moveType;
+            return moveTypes.TryGetValue(id, out moveType) ? moveType : "walk";
         }
 
         private float? GetCharacterMoveSpeed(string id, string animation)
@@ -432,7 +446,7 @@ namespace Ceville.Actions
                                 // An explicit groundType overrides the ground reported by the
                                 // path.
                                 string soundFilename = Move.GetWalkSoundFilenameFromGroundType((groundType ?? desc.GroundType), this.id);
-                                if (soundFilename != null) SoundManager.Play(null, soundFilename, SoundManager.SoundType.Footsteps, false);
+                                if (soundFilename != null) SoundManager.Play(null, soundFilename, SoundManager.SoundType.Footsteps, false, 1.0f);
                             }
                             mWalkSoundLastTimeposition = blender[animationName].TimePosition;
                         }
@@ -452,7 +466,7 @@ namespace Ceville.Actions
                                 num -= 1;
                                 // An entry is either [sceneId, functionName] or [minX, maxX, minZ,
                                 // maxZ, functionName]. The box bounds are exclusive.
-                                List triggerConfiguration = (List)triggerAreas[num];
+                                PythonList triggerConfiguration = (PythonList)triggerAreas[num];
 
                                 // Check Walk Map
                                 if (triggerConfiguration[0] is string)
@@ -567,6 +581,8 @@ namespace Ceville.Actions
                 // tear down
                 if (stage == 6)
                 {
+                    if (movetypeAfter != null)
+                        moveTypes[id] = movetypeAfter;
                     this.Break();
                 }
 
@@ -588,7 +604,7 @@ namespace Ceville.Actions
             // and Scripted is false.
             stage = 255;
             if(blender != null && animationName != string.Empty)
-                blender.RemoveAnimationByType(AnimationTypeSpecifier.Move);
+                blender.RemoveAnimationByType(AnimationTypeSpecifier.Move, false);
             path = null;
             points = null;
             blender = null;

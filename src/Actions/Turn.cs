@@ -7,7 +7,6 @@ using PyDictionary = IronPython.Runtime.PythonDictionary;
 
 using Mogre;
 
-using Ceville.IO;
 using Ceville.Animation;
 using Ceville.GameObjects;
 

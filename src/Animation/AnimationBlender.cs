@@ -1729,7 +1729,7 @@ namespace Ceville.Animation
         /// the "animation" config section.
         /// </summary>
         public AnimationBlender(SceneManager pSceneManager, Entity pEntity)
-            : this(pSceneManager, pEntity, AnimationBlenderConstants.DefaultBlinkMinSec, AnimationBlenderConstants.DefaultBlinkMaxSec, Data.Config.Float["animation", "gesturePauseMin", 0f], Data.Config.Float["animation", "gesturePauseMin", 1.5f], AnimationBlenderConstants.DefaultFadeTimeSec)
+            : this(pSceneManager, pEntity, AnimationBlenderConstants.DefaultBlinkMinSec, AnimationBlenderConstants.DefaultBlinkMaxSec, Data.Config.Float["animation", "gesturePauseMin", 0f], Data.Config.Float["animation", "gesturePauseMax", 1.5f], AnimationBlenderConstants.DefaultFadeTimeSec)
         {
         }
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using Mogre;
+using Math = System.Math;
 using System.Windows.Forms;
 using System.Runtime.Serialization;
 

@@ -5,7 +5,6 @@ using Mogre;
 using IComparable = System.IComparable;
 using ISerializable = System.Runtime.Serialization.ISerializable;
 using IDisposable = System.IDisposable;
-using Ceville.GameObjects.Behaviours;
 
 namespace Ceville.GameObjects
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.Serialization;
 using Mogre;
+using Math = System.Math;
 
 namespace Ceville.GameObjects
 {

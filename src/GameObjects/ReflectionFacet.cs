@@ -5,7 +5,6 @@ using System.Security.Permissions;
 
 using Mogre;
 
-using BaseFacet = Ceville.BaseFacet;
 
 using PF = Mogre.PixelFormat;
 using TexMgr = Mogre.TextureManager;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using Mogre;
+using Math = System.Math;
 using Ceville.GameObjects;
 
 namespace Ceville.Menu

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 
 using Mogre;
+using Math = System.Math;
 
 using Ceville.Tools.MeshParser;
 
