@@ -237,7 +237,9 @@ namespace Ceville
 				// The picker's render pass has run with this frame, so a pending pick completes.
 				Location.EndPick();
 
-				console.ExecutePending();
+				// The scripts run in a game's location; lines typed before one is loaded wait.
+				if (HasGameData)
+					console.ExecutePending();
 
 				if (pendingSwitch != null)
 				{
