@@ -125,3 +125,8 @@ def CasualInterest(id):
 def SetActSettingsData(data, saved):
     """Puts back the saved attributes of data."""
     data.__dict__.update(saved)
+
+
+def KeyDownModeEdit(e, modifier):
+    """Every key pressed in the scene editor (ModeEdit), after the editor has handled it."""
+    print("KeyDownModeEdit", e.KeyCode, modifier)

@@ -1,20 +1,28 @@
-# The castle's rail camera (CameraInterpolation): one setup with one area, whose corner cameras
-# all show the ground from the same place. The rail camera editor rewrites the #CAMERAS block.
+# The castle's rail camera (CameraInterpolation): the hall, whose camera pans along with the
+# protagonists, and a close-up of the chest, which they leave through its exit button or the screen's
+# edge.
+# The rail camera editor rewrites the #CAMERAS blocks.
 rail_camera = {
   'castle':
   {
+    'music': ('castle',),
     'subsetups':
     (
       {
-        'name': 'ground',
-        'visible': (),
+        'name': 'hall',
+        'visible': ('a0_lever', 'guard01', 'a0_key', 'a0_chest', 'bystander01'),
+        'ambient': ('wind',),
+        'oneliner': ('bystander01', 'bystander02'),
+        # Where the team goes when it leaves the close-up (ModeGame.ExitCloseup reads it once the
+        # rail camera is back here).
+        'meeting place': Mogre.Vector3(100, 0, -50),
         'quads': {(1, 2, 3, 4): {}},
-#CAMERAS castle/ground
+#CAMERAS castle/hall
         'cameras':
         {
           1:
           {
-            'pos':Mogre.Vector3(0, 300, 600),
+            'pos':Mogre.Vector3(-150, 300, 600),
             'quat':Mogre.Quaternion(0.97325, -0.22975, 0, 0),
             'fov':0.8,
             'trigger':Mogre.Vector2(-500, -500),
@@ -22,7 +30,7 @@ rail_camera = {
           },
           2:
           {
-            'pos':Mogre.Vector3(0, 300, 600),
+            'pos':Mogre.Vector3(-150, 300, 600),
             'quat':Mogre.Quaternion(0.97325, -0.22975, 0, 0),
             'fov':0.8,
             'trigger':Mogre.Vector2(-500, 500),
@@ -30,7 +38,7 @@ rail_camera = {
           },
           3:
           {
-            'pos':Mogre.Vector3(0, 300, 600),
+            'pos':Mogre.Vector3(150, 300, 600),
             'quat':Mogre.Quaternion(0.97325, -0.22975, 0, 0),
             'fov':0.8,
             'trigger':Mogre.Vector2(500, 500),
@@ -38,14 +46,57 @@ rail_camera = {
           },
           4:
           {
-            'pos':Mogre.Vector3(0, 300, 600),
+            'pos':Mogre.Vector3(150, 300, 600),
             'quat':Mogre.Quaternion(0.97325, -0.22975, 0, 0),
             'fov':0.8,
             'trigger':Mogre.Vector2(500, -500),
             'z':0.0,
           },
         }
-#/CAMERAS castle/ground
+#/CAMERAS castle/hall
+      },
+      {
+        'name': 'chest',
+        'closeup': True,
+        'visible': ('a0_chest',),
+        'quads': {(1, 2, 3, 4): {}},
+#CAMERAS castle/chest
+        'cameras':
+        {
+          1:
+          {
+            'pos':Mogre.Vector3(230, 80, -120),
+            'quat':Mogre.Quaternion(0.95106, -0.30902, 0, 0),
+            'fov':0.8,
+            'trigger':Mogre.Vector2(150, -300),
+            'z':0.0,
+          },
+          2:
+          {
+            'pos':Mogre.Vector3(230, 80, -120),
+            'quat':Mogre.Quaternion(0.95106, -0.30902, 0, 0),
+            'fov':0.8,
+            'trigger':Mogre.Vector2(150, -150),
+            'z':0.0,
+          },
+          3:
+          {
+            'pos':Mogre.Vector3(230, 80, -120),
+            'quat':Mogre.Quaternion(0.95106, -0.30902, 0, 0),
+            'fov':0.8,
+            'trigger':Mogre.Vector2(300, -150),
+            'z':0.0,
+          },
+          4:
+          {
+            'pos':Mogre.Vector3(230, 80, -120),
+            'quat':Mogre.Quaternion(0.95106, -0.30902, 0, 0),
+            'fov':0.8,
+            'trigger':Mogre.Vector2(300, -300),
+            'z':0.0,
+          },
+        }
+#/CAMERAS castle/chest
       },
     ),
   },

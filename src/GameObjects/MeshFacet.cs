@@ -9,7 +9,7 @@ namespace Ceville.GameObjects
 {
 	[Serializable()]
     [DebuggerDisplay("MeshFacet {id}")]
-    public class MeshFacet : BaseFacet, IWorldpositionFacet, IPickableFacet, IMultiFacet
+    public class MeshFacet : BaseFacet, IWorldpositionFacet, IPickableFacet, IMultiFacet, ISerializable
     {
         /// <summary>
         /// Bounds belong to the shared mesh, so a clipping box set on one entity changes every

@@ -1,0 +1,318 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+using Ceville.Actions;
+using Ceville.GameObjects;
+using Ceville.Sound;
+using Mogre;
+using Xunit;
+
+namespace Ceville.Tests
+{
+	/// <summary>
+	/// Playing the castle, the new game's start location, each job from the start command.
+	/// </summary>
+	public class PlayingJobTests
+	{
+		static bool Footstep(string ground)
+		{
+			foreach (SoundManager.Sound sound in (List<SoundManager.Sound>)typeof(SoundManager).GetField("sounds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))
+				if (((string)Castle.Field(sound, "filename")).Contains("walk_sounds\\" + ground + "_"))
+					return true;
+			return false;
+		}
+
+		static bool BystandersChat
+		{
+			get
+			{
+				object chat = ((System.Collections.IDictionary)Castle.Field(Location.ActiveLocation.BackgroundInteractions, "interactions"))["a0_bystanders_chat"];
+				return (bool)chat.GetType().GetProperty("Active").GetValue(chat, null);
+			}
+		}
+
+		[Fact]
+		public void ClicksOnTheGroundWalkOrRunTheTeamWithFootstepsAndOffTheWalkableGroundToItsEdgeOrNowhere()
+		{
+			using (Castle castle = new Castle())
+			{
+				Move walk = null, follower = null, run = null, edge = null;
+				int moves = 0;
+				castle.Click(new Vector3(0, 0, -40))
+					.Then(() => (walk = Castle.MoveOf("ceville")) != null)
+					.Then(() => follower = Castle.MoveOf("ambrosius"))
+					.Then(() => Castle.Mesh("ceville").Position.z < 80 && Footstep("stone"))
+					.Click(new Vector3(-200, 0, -40), twice: true)
+					.Then(() => (run = Castle.MoveOf("ceville")) != null && Castle.Field(run, "animationName").Equals("run"))
+					.Then(() => Footstep("wood"))
+					.Click(new Vector3(-350, 0, 0))
+					.Then(() => (edge = (Move)Castle.Running.Find(ia => ia is Move && !((Move)ia).Finished && ((Move)ia).KeepDistance == 0 && ((Move)ia).Destination.x < -340)) != null)
+					.Then(() => moves = Castle.Running.Count)
+					.Click(() => new Point(castle.Game.Form.ClientSize.Width / 2, 2))
+					.Then(() => { });
+				castle.Play();
+				Assert.Equal("walk", Castle.Field(walk, "animationName"));
+				Assert.InRange(walk.Destination.z, -45, -35);
+				Assert.Equal(40, follower.KeepDistance);
+				Assert.Equal(-300, edge.PathEndPosition.x, 1);
+				Assert.Equal(moves, Castle.Running.Count);
+			}
+		}
+
+		[Fact]
+		public void RightClickLooksLeftClickUsesAndOnAPersonTalksAfterWalkingThere()
+		{
+			using (Castle castle = new Castle())
+			{
+				Quaternion before = Quaternion.IDENTITY;
+				castle.Then(() => before = Castle.Mesh("ceville").Orientation)
+					.Click(new Vector3(120, 15, 0), MouseButtons.Right)
+					.Then(() => castle.Lines.Contains("An old lever in the wall.") && !Castle.Mode.Scripted)
+					.Then(() => Castle.PutTeam(100, 25))
+					.Click(new Vector3(120, 15, 0))
+					.Then(() => castle.Lines.Contains("The light has changed!") && !Castle.Mode.Scripted)
+					.Then(() => Castle.PutTeam(-125, -115))
+					.Click(new Vector3(-150, 30, -150))
+					.Then(() => Castle.Options.Count > 0);
+				castle.Play();
+				Assert.NotEqual(before, Castle.Mesh("ceville").Orientation);
+				Assert.Equal(new Vector3(-130, 0, -120), Castle.Mesh("ceville").Position);
+				Assert.Equal(new[] { "An old lever in the wall.", "Let's see what this lever does.", "The light has changed!", "Good day!", "What do you want?" },
+					castle.Lines.FindAll(l => !l.Contains("eather") && l != "Is it?" && l != "No."));
+			}
+		}
+
+		[Fact]
+		public void OptionsAreChosenByKeyOrClickUsedOnesAreRememberedAndLinesAreSkipped()
+		{
+			using (Castle castle = new Castle())
+			{
+				List<string> first = null, second = null;
+				string skippedBy = "";
+				System.Action<Keys> skip = key =>
+				{
+					castle.KeyDown(key);
+					castle.KeyUp(key);
+				};
+				castle.Then(() => Castle.PutTeam(-130, -120))
+					.Click(new Vector3(-150, 30, -150))
+					.Then(() => Castle.OptionsShown)
+					.Then(() => first = Castle.Options)
+					.Key(Keys.D1)
+					.Then(() => Castle.OptionsShown)
+					.Then(() => second = Castle.Options)
+					.Click(() => castle.Gui(320, 557))
+					.Then(() => Castle.Line == "Nice weather, isn't it?")
+					.Then(() => { skip(Keys.OemPeriod); skippedBy += Castle.Line == null ? "." : "?"; })
+					.Then(() => Castle.Line == "I wouldn't know. I stand guard indoors.")
+					.Then(() => { skip(Keys.Escape); skippedBy += Castle.Line == null ? "Esc" : "?"; })
+					.Then(() => Castle.Line == "Goodbye.")
+					.Then(() => !Castle.Mode.Scripted)
+					.Click(new Vector3(-150, 30, -150))
+					.Then(() => Castle.Line == "Good day!")
+					.Click(new Vector3(0, 0, 0))
+					.Then(() => Castle.Line == "What do you want?")
+					.Then(() => !Castle.Mode.Scripted);
+				castle.Play();
+				Assert.Equal(new[] { "a0_guard_castle", "a0_guard_weather", "a0_guard_bye" }, first);
+				Assert.Equal(new[] { "a0_guard_weather", "a0_guard_bye" }, second);
+				Assert.Equal(".Esc", skippedBy);
+				// The second talk offered Goodbye alone, which follows at once.
+				Assert.Equal(2, castle.Lines.FindAll(l => l == "Goodbye.").Count);
+				Assert.Equal(new object[] { "a0_guard_castle", "a0_guard_weather" }, (IEnumerable<object>)Location.ActiveLocation.interactionManager.usedOptions["a0c#b#a0_guard_options#"]);
+			}
+		}
+
+		[Fact]
+		public void ATakenItemIsCombinedWithAnObjectAndAnItemDroppedAndPagedThrough()
+		{
+			using (Castle castle = new Castle())
+			{
+				string name = null, portrait = null, hover = null, held = null, dropped = "";
+				int page = -1;
+				castle.Then(() => Castle.PutTeam(-40, -20))
+					.Click(new Vector3(-40, 2, -40))
+					.Then(() => Castle.Inventory.Contains("a0_key") && !Castle.Mode.Scripted)
+					.Then(() => page = Castle.Inventory.Page)
+					.Then(() => castle.Hover(castle.Slot(9)))
+					.Then(() =>
+					{
+						name = ((TextAreaOverlayElement)Castle.Field(GameObject.Get("a0_key").GetFacet<NewInventoryFacet>(), "name")).Caption;
+						portrait = Castle.Inventory.portrait.MaterialName;
+					})
+					.Click(() => castle.Slot(9))
+					.Then(() => held = Castle.Mode.useWith)
+					.Then(() => Castle.PutTeam(225, -145))
+					.Then(() => castle.Hover(castle.At(new Vector3(230, 10, -230))))
+					.Then(() => (hover = Castle.Text("a0_chest")) != null)
+					.Click(new Vector3(230, 10, -230))
+					.Then(() => castle.Lines.Contains("The key fits! But the chest is empty.") && !Castle.Mode.Scripted)
+					.Click(() => castle.Slot(9))
+					.Click(() => castle.Slot(0))
+					.Then(() => Castle.Inventory.Page == 0)
+					.Click(() => castle.Slot(0))
+					.Then(() => castle.Lines.Contains("Now the key hangs on a string.") && !Castle.Mode.Scripted)
+					.Click(() => castle.Slot(0))
+					.Then(() => dropped += Castle.Mode.useWith)
+					.Click(() => new Point(500, 300), MouseButtons.Right)
+					.Then(() => dropped += Castle.Mode.useWith ?? "-");
+				castle.Play();
+				Assert.False(Castle.Mesh("a0_key").Visible);
+				Assert.Equal(1, page);
+				Assert.Equal("The key", name);
+				Assert.Equal("Ceville/GUI/Inventory/Item/inv_key", portrait);
+				Assert.Equal("a0_key", held);
+				Assert.Equal("Use the key with the chest", hover);
+				Assert.False(Castle.Inventory.Contains("a0_string"));
+				Assert.Equal("a0_pebble1-", dropped);
+			}
+		}
+
+		[Fact]
+		public void KeysHighlightSwitchGroupsHideTheGuiToggleSubtitlesPauseAndOpenTheMenu()
+		{
+			using (Castle castle = new Castle())
+			{
+				string highlighted = null, afterSpace = null, group = null, team = null;
+				bool lillyShown = false, cevilleShown = true, portraitShown = false, hidden = true, subtitles = false;
+				List<string> modes = new List<string>();
+				System.Action mode = () => modes.Add(Location.ActiveLocation.ModeSelector.CurrentMode.GetType().Name);
+				castle.Then(() => castle.KeyDown(Keys.Space))
+					.Then(() => highlighted = Castle.Text("a0_lever") + ", " + Castle.Text("guard01"))
+					.Then(() => castle.KeyUp(Keys.Space))
+					.Then(() => afterSpace = Castle.Text("a0_lever"))
+					.Key(Keys.Tab)
+					.Then(() =>
+					{
+						group = Location.ActiveLocation.ProtagonistGroups.CurrentGroup.Name;
+						team = Python.Instance.Get<string>("team");
+						lillyShown = Castle.Inventory.bar.IsVisible;
+						cevilleShown = Python.Instance.Get<Inventory>("ceville_inventory").bar.IsVisible;
+						portraitShown = (int)Castle.Field(GameObject.Get("portrait_ceville").GetFacet<NewProtagonistFacet>(), "currentIndex") == 0;
+					})
+					.Key(Keys.Tab | Keys.Shift)
+					.Key(Keys.I)
+					.Then(() => { hidden = Castle.Inventory.bar.IsVisible; })
+					.Key(Keys.I)
+					.Key(Keys.S)
+					.Then(() => { subtitles = Data.Config.Bool["generic", "subtitles", false]; })
+					.Key(Keys.P)
+					.Then(mode)
+					.Key(Keys.X)
+					.Then(mode)
+					.Key(Keys.Escape)
+					.Then(mode)
+					.Click(() => MenuAt1024.NewGame)
+					.Then(() => Location.ActiveLocation.ModeSelector.CurrentMode is ModeGame)
+					.Then(mode);
+				castle.Play();
+				Assert.Equal("The lever, The guard", highlighted);
+				Assert.Equal("", afterSpace);
+				Assert.Equal("lilly lilly", group + " " + team);
+				Assert.True(lillyShown && !cevilleShown && portraitShown);
+				Assert.Equal("ceville", Location.ActiveLocation.ProtagonistGroups.CurrentGroup.Name);
+				Assert.False(hidden);
+				Assert.True(Castle.Inventory.bar.IsVisible);
+				Assert.True(subtitles);
+				Assert.Equal(new[] { "ModePause", "ModeGame", "ModeMenu2", "ModeGame" }, modes);
+			}
+		}
+
+		[Fact]
+		public void TheRailCameraFollowsScriptsShowShotsShakeAndLetterboxAndTheCloseupIsLeftByEdgeOrButton()
+		{
+			using (Castle castle = new Castle())
+			{
+				string shot = null, closeup = null, afterEdge = null;
+				bool shake = false;
+				float letterbox = 0;
+				Vector3 meeting = Vector3.ZERO;
+				castle.Then(() => Castle.PutTeam(100, 25))
+					.Then(() => Location.ActiveLocation.RailCam.Position.x > 25)
+					.Click(new Vector3(120, 15, 0))
+					.Then(() => Castle.Mode.cameraSpline != null)
+					.Then(() =>
+					{
+						shot = Castle.Mode.cameraSpline.Id;
+						shake = (bool)Castle.Field(Castle.Mode, "shakeCamera");
+						letterbox = Castle.Mode.LetterboxTargetBlendinFactor;
+					})
+					.Then(() => !Castle.Mode.Scripted)
+					.Then(() => { Castle.Put("ceville", 230, -200); Castle.Put("ambrosius", 250, -200); })
+					.Then(() => (closeup = Location.ActiveLocation.RailCam.Subcontext) == "chest")
+					.Click(() => new Point(0, 300))
+					.Then(() => afterEdge = Location.ActiveLocation.RailCam.Subcontext)
+					.Then(() => Castle.Mode.Scripted)
+					// The walk out is scripted: Esc takes it to its end.
+					.Key(Keys.Escape)
+					.Then(() => !Location.ActiveLocation.RailCam.IgnoreCloseup && !Castle.Mode.Scripted)
+					.Then(() => { Castle.Put("ceville", 230, -200); Castle.Put("ambrosius", 250, -200); })
+					.Then(() => Location.ActiveLocation.RailCam.Subcontext == "chest")
+					.Click(() => castle.CloseupExit)
+					.Then(() =>
+					{
+						Move move = Castle.MoveOf("ceville") ?? Castle.MoveOf("ambrosius");
+						if (move != null)
+							meeting = move.Destination;
+						return move != null;
+					});
+				castle.Play();
+				Assert.Equal("lever", shot);
+				Assert.True(shake);
+				Assert.Equal(1, letterbox);
+				Assert.Equal("hall", Location.ActiveLocation.Context);
+				Assert.Equal("chest", closeup);
+				Assert.Equal("hall", afterEdge);
+				Assert.Equal(new Vector3(100, 0, -50), meeting);
+				Assert.True(Location.ActiveLocation.RailCam.IgnoreCloseup);
+			}
+		}
+
+		[Fact]
+		public void TheBystandersChatInViewAndPauseForATalkAndTheSoundsFollowTheRailCamera()
+		{
+			using (Castle castle = new Castle())
+			{
+				string song = null, ambient = null, closeupAmbient = null;
+				bool chatting = false, duringTalk = true, afterTalk = false, inCloseup = true;
+				castle.Then(() => castle.Lines.Contains("Is it?"))
+					.Then(() =>
+					{
+						chatting = BystandersChat;
+						song = GameSession.Song;
+						ambient = Ambients();
+					})
+					.Then(() => Castle.PutTeam(180, 92))
+					.Click(new Vector3(180, 30, 120))
+					.Then(() => Castle.Mode.Scripted)
+					.Then(() => { duringTalk = BystandersChat; })
+					.Then(() => !Castle.Mode.Scripted)
+					.Then(() => { afterTalk = BystandersChat; })
+					.Then(() => { Castle.Put("ceville", 230, -200); Castle.Put("ambrosius", 250, -200); })
+					.Then(() => Location.ActiveLocation.RailCam.Subcontext == "chest")
+					.Then(() =>
+					{
+						inCloseup = BystandersChat;
+						closeupAmbient = Ambients();
+					});
+				castle.Play();
+				Assert.True(chatting);
+				Assert.Equal("castle", song);
+				Assert.Equal("wind", ambient);
+				Assert.Contains("Not now, we are talking.", castle.Lines);
+				Assert.False(duringTalk);
+				Assert.True(afterTalk);
+				Assert.False(inCloseup);
+				Assert.Equal("", closeupAmbient);
+			}
+		}
+
+		static string Ambients()
+		{
+			List<string> names = new List<string>();
+			foreach (object wrapper in (System.Collections.IList)typeof(AmbientManager).GetField("playing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))
+				names.Add((string)wrapper.GetType().GetProperty("Name").GetValue(wrapper, null));
+			return string.Join(",", names);
+		}
+	}
+}
