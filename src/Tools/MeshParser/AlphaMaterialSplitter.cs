@@ -25,7 +25,12 @@ namespace Ceville.Tools.MeshParser
             mTransparentMeshs = new List<XmlSharedMesh>(mTransparentMaterialNames.Length);
             for (int loop = 0; loop < mTransparentMaterialNames.Length; ++loop)
             {
+                // Each output mesh keeps the input's shared vertices, which its faces index, and
+                // starts without submeshes.
                 mTransparentMeshs.Add(new XmlSharedMesh());
+                mTransparentMeshs[loop].InitialiseFromFile(pInputXMLMeshFileName);
+                while (mTransparentMeshs[loop].NumberSubmeshes > 0)
+                    mTransparentMeshs[loop].RemoveSubmeshAt(0);
             }
 
             _transparencySplit();
