@@ -73,6 +73,8 @@ namespace Ceville
                     line = lines.Dequeue();
                 }
                 string write;
+                // Before any location has run the scripts, the console starts them itself.
+                Python._Init();
                 string prompt = Python.Instance.ExecuteInteractive(autoindent + line, out write, out autoindent);
                 // An error text does not end its line, the prompt goes on the next one.
                 if (write.Length > 0 && !write.EndsWith("\n"))

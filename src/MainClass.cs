@@ -237,9 +237,7 @@ namespace Ceville
 				// The picker's render pass has run with this frame, so a pending pick completes.
 				Location.EndPick();
 
-				// The scripts run in a game's location; lines typed before one is loaded wait.
-				if (HasGameData)
-					console.ExecutePending();
+				console.ExecutePending();
 
 				if (pendingSwitch != null)
 				{
