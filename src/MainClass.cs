@@ -226,28 +226,37 @@ namespace Ceville
 
 				cursorPosition = form.PointToClient(Cursor.Position);
 
-				Location.Update(time);
-				GameObject.AdvanceFacets(time);
-				Ogre.Instance.RenderWindowManager.Advance(time);
-				SongManager.Update(time);
-				AmbientManager.Update(time);
-				EffectManager.Update(time);
-
-				Ogre.Instance.RenderOneFrame();
-				// The picker's render pass has run with this frame, so a pending pick completes.
-				Location.EndPick();
-
-				console.ExecutePending();
-
-				if (pendingSwitch != null)
-				{
-					System.Action locationSwitch = pendingSwitch;
-					pendingSwitch = null;
-					locationSwitch();
-				}
-
-				Location.UnloadUnusedLocations();
+				Frame(time);
 			}
+		}
+
+		/// <summary>
+		/// One frame: the game advances by time and is rendered; a location switch asked for in it
+		/// happens at its end.
+		/// </summary>
+		internal static void Frame(float time)
+		{
+			Location.Update(time);
+			GameObject.AdvanceFacets(time);
+			Ogre.Instance.RenderWindowManager.Advance(time);
+			SongManager.Update(time);
+			AmbientManager.Update(time);
+			EffectManager.Update(time);
+
+			Ogre.Instance.RenderOneFrame();
+			// The picker's render pass has run with this frame, so a pending pick completes.
+			Location.EndPick();
+
+			console.ExecutePending();
+
+			if (pendingSwitch != null)
+			{
+				System.Action locationSwitch = pendingSwitch;
+				pendingSwitch = null;
+				locationSwitch();
+			}
+
+			Location.UnloadUnusedLocations();
 		}
 
 		/// <summary>

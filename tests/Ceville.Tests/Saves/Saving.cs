@@ -57,24 +57,10 @@ namespace Ceville.Tests.Saves
 		/// </summary>
 		public static void Frames(int count)
 		{
-			const float time = 0.05f;
-			FieldInfo pendingSwitch = typeof(MainClass).GetField("pendingSwitch", BindingFlags.NonPublic | BindingFlags.Static);
 			for (int i = 0; i < count; i++)
 			{
 				MainClass.Pump();
-				Location.Update(time);
-				GameObject.AdvanceFacets(time);
-				Ogre.Instance.RenderWindowManager.Advance(time);
-				SongManager.Update(time);
-				AmbientManager.Update(time);
-				EffectManager.Update(time);
-				Ogre.Instance.RenderOneFrame();
-				Location.EndPick();
-				System.Action locationSwitch = (System.Action)pendingSwitch.GetValue(null);
-				pendingSwitch.SetValue(null, null);
-				if (locationSwitch != null)
-					locationSwitch();
-				Location.UnloadUnusedLocations();
+				MainClass.Frame(0.05f);
 			}
 		}
 
