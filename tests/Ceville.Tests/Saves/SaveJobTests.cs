@@ -14,11 +14,6 @@ namespace Ceville.Tests.Saves
 	/// </summary>
 	public class SaveJobTests
 	{
-		public SaveJobTests()
-		{
-			S.NoGame();
-		}
-
 		[Fact]
 		public void SaveFromTheSavePage()
 		{

@@ -16,11 +16,6 @@ namespace Ceville.Tests.Saves
 	/// </summary>
 	public class SavegameRuleTests
 	{
-		public SavegameRuleTests()
-		{
-			S.NoGame();
-		}
-
 		static GameData Game()
 		{
 			GameData data = new GameData("a0_castle");

@@ -42,16 +42,6 @@ namespace Ceville.Tests.Saves
 		}
 
 		/// <summary>
-		/// A game that an earlier session of this process started runs on (GameSession does not end
-		/// it), so it is dropped.
-		/// </summary>
-		public static void NoGame()
-		{
-			typeof(MainClass).GetField("gameData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-			MainClass.timeSinceLastSave = 0;
-		}
-
-		/// <summary>
 		/// Frames of 0.05 s as MainClass.Run makes them, with its pending location switch, on the
 		/// test's thread: what a step changes is seen at once, and nothing runs in between.
 		/// </summary>
