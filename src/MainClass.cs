@@ -525,6 +525,8 @@ namespace Ceville
 					Location.Unload(locationName, false);
 				}
 
+				// The entered location's scene gets viewports of its own, not the old scene's camera.
+				Ogre.Instance.RenderWindowManager.suppressViewportCreationHack = true;
 				byte[] locationState;
 				if (gameData.actData.TryGetValue(locationName, out locationState))
 				{
@@ -540,6 +542,7 @@ namespace Ceville
 					RestoreGlobals();
 					location.Activate(false).ModeSelector.SetMode(typeof(ModeGame));
 				}
+				Ogre.Instance.RenderWindowManager.suppressViewportCreationHack = false;
 				gameData.location = locationName;
 
 				// The game's viewports have replaced the menu's, so its scene can go.

@@ -51,6 +51,7 @@ namespace Ceville.Tests
 					.Click(() => new Point(castle.Game.Form.ClientSize.Width / 2, 2))
 					.Then(() => { });
 				castle.Play();
+				Assert.True(GameSession.ViewportShowsTheLocation);
 				Assert.Equal("walk", Castle.Field(walk, "animationName"));
 				Assert.InRange(walk.Destination.z, -45, -35);
 				Assert.Equal(40, follower.KeepDistance);

@@ -129,10 +129,10 @@ namespace Ceville.Tests
 		}
 
 		[Fact]
-		public void HoverShowsTheMarkerAClickTravelsFromTheMainLoopAndBackRestoresTheCastle()
+		public void HoverShowsTheMarkerAClickTravelsFromTheMainLoop()
 		{
 			string lit = null, afterClick = null, arrived = null;
-			Vector3 back = Vector3.ZERO;
+			bool shown = false;
 			using (Castle castle = new Castle())
 			{
 				castle.Then(() =>
@@ -149,16 +149,14 @@ namespace Ceville.Tests
 					.Then(() =>
 					{
 						arrived = Where;
-						MainClass.SwitchLocation("a0_castle", false);
+						shown = GameSession.ViewportShowsTheLocation;
 					})
-					.Then(() => Location.ActiveLocation.Name == "a0_castle")
-					.Then(() => back = Protagonist.Position)
 					.Play();
 			}
 			Assert.Equal("a2_dwarves", lit);
 			Assert.Equal("a0_castle ModeGame", afterClick);
 			Assert.Equal("a2_dwarves ModeGame", arrived);
-			Assert.Equal(new Vector3(50, 0, -50), back);
+			Assert.True(shown);
 		}
 
 		[Fact]

@@ -118,6 +118,14 @@ namespace Ceville.Tests
 		}
 
 		/// <summary>
+		/// Whether the window's scene viewport shows the active location's scene.
+		/// </summary>
+		public static bool ViewportShowsTheLocation
+		{
+			get { return Ogre.Instance.RenderWindowManager.window.GetViewport(0).Camera.SceneManager == Location.ActiveLocation.SceneManager; }
+		}
+
+		/// <summary>
 		/// A step for the main loop to take.
 		/// </summary>
 		public void Then(Action step)
