@@ -8,15 +8,8 @@ namespace MQuickGUI
 		private readonly RenderWindow renderWindow;
 
 		/// <summary>
-		/// Becomes the Singleton. Nothing in the game makes one; whoever shows MQuickGUI widgets
-		/// must, before the first widget.
+		/// Nothing in the game makes a manager, so this stays null.
 		/// </summary>
-		public GUIManager(RenderWindow renderWindow)
-		{
-			this.renderWindow = renderWindow;
-			Singleton = this;
-		}
-
 		public static GUIManager Singleton { get; private set; }
 
 		/// <summary>

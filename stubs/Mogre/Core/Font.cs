@@ -65,26 +65,13 @@ namespace Mogre
         {
         }
 
-        /// <summary>Width over height of a glyph.</summary>
+        /// <summary>Width over height of a glyph; 1 for one the fontdef does not define.</summary>
         public float GetGlyphAspectRatio(uint id)
         {
             float[] uv;
             if (glyphs.TryGetValue(id, out uv) && uv[3] != uv[1])
                 return TextureAspect() * (uv[2] - uv[0]) / (uv[3] - uv[1]);
-            return DefaultAspect(id);
-        }
-
-        /// <summary>A proportional font's typical glyph widths.</summary>
-        static float DefaultAspect(uint id)
-        {
-            char c = (char)id;
-            if ("iljI.,;:!|'`()[]{} ".IndexOf(c) >= 0)
-                return 0.3f;
-            if ("mwMW@".IndexOf(c) >= 0)
-                return 0.85f;
-            if (char.IsUpper(c))
-                return 0.65f;
-            return 0.5f;
+            return 1;
         }
 
         /// <summary>The source texture's width over height, read once from its header (1 when unknown).</summary>

@@ -285,8 +285,6 @@ namespace Mogre
         public int ActualWidth { get { return (int)(width * target.Width); } }
         public int ActualHeight { get { return (int)(height * target.Height); } }
 
-        public uint VisibilityMask { get { return visibilityMask; } }
-
         public void SetVisibilityMask(uint mask)
         {
             visibilityMask = mask;

@@ -23,7 +23,6 @@ namespace Mogre
         float nearDist = 100.0f;
         float farDist = 100000.0f;
         float aspect = 1.33333333333333f;
-        bool autoAspectRatio;
         // Ogre's cameras yaw about a fixed axis by default; the game never changes that.
         static readonly Vector3 yawFixedAxis = Vector3.UNIT_Y;
         PolygonMode polygonMode = PolygonMode.PM_SOLID;
@@ -133,11 +132,6 @@ namespace Mogre
             Rotate(orientation * Vector3.UNIT_X, angle);
         }
 
-        public void Roll(Radian angle)
-        {
-            Rotate(orientation * Vector3.UNIT_Z, angle);
-        }
-
         public void LookAt(Vector3 target)
         {
             Direction = target - DerivedPosition;
@@ -176,13 +170,6 @@ namespace Mogre
         {
             get { return aspect; }
             set { aspect = value; }
-        }
-
-        /// <summary>Whether a viewport sets the aspect ratio from its own size when that changes.</summary>
-        public bool AutoAspectRatio
-        {
-            get { return autoAspectRatio; }
-            set { autoAspectRatio = value; }
         }
 
         public PolygonMode PolygonMode

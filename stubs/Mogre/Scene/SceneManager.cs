@@ -167,11 +167,6 @@ namespace Mogre
             return n;
         }
 
-        public bool HasSceneNode(string nodeName)
-        {
-            return nodeName != null && sceneNodes.ContainsKey(nodeName);
-        }
-
         public void DestroySceneNode(string nodeName)
         {
             SceneNode n = GetSceneNode(nodeName);
@@ -205,11 +200,6 @@ namespace Mogre
             if (cameraName == null || !cameras.TryGetValue(cameraName, out c))
                 throw new Exception("OGRE EXCEPTION(5:ItemIdentityException): Cannot find Camera with name " + cameraName + " in SceneManager::getCamera");
             return c;
-        }
-
-        public bool HasCamera(string cameraName)
-        {
-            return cameraName != null && cameras.ContainsKey(cameraName);
         }
 
         public void DestroyCamera(Camera cam)
@@ -246,11 +236,6 @@ namespace Mogre
             if (entityName == null || !entities.TryGetValue(entityName, out e))
                 throw new Exception("OGRE EXCEPTION(5:ItemIdentityException): Object named '" + entityName + "' does not exist. in SceneManager::getMovableObject");
             return e;
-        }
-
-        public bool HasEntity(string entityName)
-        {
-            return entityName != null && entities.ContainsKey(entityName);
         }
 
         public void DestroyEntity(Entity ent)

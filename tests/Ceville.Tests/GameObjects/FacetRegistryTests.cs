@@ -33,6 +33,13 @@ namespace Ceville.Tests
             public void Advance(float time) { Total += time; }
         }
 
+        class Doubler : BaseFacet, IAdvancingFacet
+        {
+            public float Total;
+            public Doubler(string id) : base(id) { }
+            public void Advance(float time) { Total += 2 * time; }
+        }
+
         [Fact]
         public void MeshLikeFacetHasItsOwnSlotAndIsAPickable()
         {
@@ -50,15 +57,14 @@ namespace Ceville.Tests
         public void AdvancingFacetsAreAdvancedAndAnObjectMayHoldSeveral()
         {
             Ticker first = new Ticker("registry_ticker");
-            Ticker second = new Ticker("registry_ticker2");
+            Doubler second = new Doubler("registry_ticker");
 
             GameObject.AdvanceFacets(0.5f);
             GameObject.AdvanceFacets(0.25f);
 
             Assert.Equal(0.75f, first.Total);
-            Assert.Equal(0.75f, second.Total);
+            Assert.Equal(1.5f, second.Total);
             GameObject.Destroy("registry_ticker");
-            GameObject.Destroy("registry_ticker2");
         }
     }
 }

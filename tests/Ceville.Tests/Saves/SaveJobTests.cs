@@ -26,13 +26,13 @@ namespace Ceville.Tests.Saves
 				S.Keys(game, Keys.Return, Keys.Escape);
 				Assert.Empty(S.Savegames());
 				S.Keys(game, Keys.Return);
-				S.Type("Before the lever");
+				S.Type("At the lever");
 				S.Keys(game, Keys.Return);
 
 				string saved = Assert.Single(S.Savegames());
 				Assert.True(File.Exists(Path.Combine(saved, GameData.SAVEGAME_FILENAME)));
 				Assert.True(File.Exists(Path.Combine(saved, GameData.SAVEGAME_SCREENSHOT_FILENAME)));
-				Assert.Equal("Before the lever", S.Title(saved));
+				Assert.Equal("At the lever", S.Title(saved));
 				Assert.IsType<ModeGame>(S.CurrentMode);
 
 				// An existing savegame (the second row) is saved over, its title offered again.
@@ -41,7 +41,7 @@ namespace Ceville.Tests.Saves
 				S.Click(game, S.Row(1));
 				S.Keys(game, Keys.Return, Keys.Return);
 				Assert.Equal(saved, Assert.Single(S.Savegames()));
-				Assert.Equal("Before the lever", S.Title(saved));
+				Assert.Equal("At the lever", S.Title(saved));
 				Assert.IsType<ModeGame>(S.CurrentMode);
 			}
 		}
@@ -75,6 +75,7 @@ namespace Ceville.Tests.Saves
 
 				Assert.Equal("a0_castle", Location.ActiveLocation.Name);
 				Assert.IsType<ModeGame>(S.CurrentMode);
+				Assert.True(GameSession.ViewportShowsTheLocation);
 				Assert.Equal(new Vector3(50, 0, 60), S.Hero.Position);
 				Assert.Equal(2, S.Status["a0_lever"]);
 				Assert.Equal(1, Python.Instance.Evaluate<int>("data.act"));

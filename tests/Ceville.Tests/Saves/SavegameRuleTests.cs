@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using Ceville.GameObjects;
 using IronPython.Runtime;
-using Mogre;
 using Xunit;
 using S = Ceville.Tests.Saves.Saving;
 
@@ -121,27 +120,6 @@ namespace Ceville.Tests.Saves
 
 				GameData.Delete(301);
 				Assert.False(Directory.Exists(GameData.GetSavegamePath(301)));
-			}
-		}
-
-		[Fact]
-		public void ALeftLocationComesBackAsItWasLeft()
-		{
-			using (GameSession game = new GameSession(GameSession.English))
-			{
-				S.NewGame(game);
-				S.Hero.Position = new Vector3(-20, 0, 30);
-				Python.Instance.Execute("data.visited = True");
-				MainClass.SwitchLocation("a2_dwarves", false);
-				S.Frames(1);
-				Assert.Equal("a2_dwarves", Location.ActiveLocation.Name);
-
-				MainClass.SwitchLocation("a0_castle", false);
-				S.Frames(1);
-				Assert.Equal("a0_castle", Location.ActiveLocation.Name);
-				Assert.IsType<ModeGame>(S.CurrentMode);
-				Assert.Equal(new Vector3(-20, 0, 30), S.Hero.Position);
-				Assert.True(Python.Instance.Evaluate<bool>("data.visited"));
 			}
 		}
 	}

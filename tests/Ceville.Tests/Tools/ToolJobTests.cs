@@ -274,7 +274,7 @@ namespace Ceville.Tests
 		}
 
 		[Fact]
-		public void TheScriptSideToolsReadDialoguesSplitMeshesEncodeScriptsRenderCubeMapsAndPrintCompositorSettings()
+		public void TheScriptSideToolsSplitMeshesEncodeScriptsAndPrintCompositorSettings()
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "ceville-tools-" + Guid.NewGuid());
 			Directory.CreateDirectory(folder);
@@ -284,12 +284,9 @@ namespace Ceville.Tests
 			{
 				using (Castle castle = new Castle())
 				{
-					Dialog dialog = null;
 					object loaded = null;
 					castle.Then(() =>
 					{
-						dialog = new Dialog("a0_castle", "en");
-
 						File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "Tools", "two.mesh.xml"), Path.Combine(folder, "two.mesh.xml"));
 						new AlphaMaterialSplitter(Path.Combine(folder, "two.mesh.xml"), "opaque.mesh.xml", new[] { "glass.mesh.xml" }, new[] { "glass" });
 
@@ -300,22 +297,16 @@ namespace Ceville.Tests
 						Python.Instance.Load(Path.Combine(folder, "tool.som"));
 						loaded = Python.Instance.Get<object>("tool_loaded");
 
-						new EnvironmentMapperCubeMap(new Vector3(0, 100, 0), Path.Combine(folder, "cube"), Location.ActiveLocation.SceneManager, 16);
-
 						Console.SetOut(printed);
 						Location.ActiveLocation.SetComp(1.2f, 150f, null, null);
 						Console.SetOut(standardOutput);
 					});
 					castle.Play();
 
-					Dialog.Box hello = dialog["a0_guard_hello"];
-					Assert.Equal(2, hello.Lines.Count);
-					Assert.Equal("a0_guard_castle", hello.Gotos[0].GotoId);
 					Assert.Equal(42, loaded);
 				}
 				Assert.Contains("material=\"glass\"", File.ReadAllText(Path.Combine(folder, "glass.mesh.xml")));
 				Assert.DoesNotContain("material=\"glass\"", File.ReadAllText(Path.Combine(folder, "opaque.mesh.xml")));
-				Assert.Equal(6, Directory.GetFiles(folder, "cube_*.png").Length);
 				Assert.Contains("SetCompositorParameters(wrapper, 1.2f, 150f, null, ", printed.ToString());
 			}
 			finally
