@@ -1592,8 +1592,8 @@ namespace Ceville {
                                                 currentLineSound = null;
                                         }
 
-					// Audio path: the audio location, then audio\[@language]\<id>.ogg.
-					string path = Data.GetAudioLocation(audioId) + "\\audio\\[@" + Data.Config["generic", "language", "en"] + "]\\" + audioId + ".ogg";
+					// Audio path: the audio location, then audio, [@language] and <id>.ogg.
+					string path = System.IO.Path.Combine(Data.GetAudioLocation(audioId), "audio", "[@" + Data.Config["generic", "language", "en"] + "]", audioId + ".ogg");
 					if (Data.Config.Bool["generic", "play_dialog", true] && System.IO.File.Exists(path)) {
 						soundHandle = SoundManager.Play(
 							null,

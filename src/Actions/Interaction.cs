@@ -1532,9 +1532,9 @@ namespace Ceville.Actions
 							var lipsyncId = oLocalizedAudioId as string;
 							if (lipsyncId != null && lipsyncId.Length > 0) {
 								var localizedLipsyncDataPath
-									= Data.GetAudioLocation(lipsyncId)
-									+ "\\audio\\[@" + Data.Config["generic", "language", "en"] + "]\\"
-									+ lipsyncId + ".lipsync";
+									= Path.Combine(Data.GetAudioLocation(lipsyncId),
+									"audio", "[@" + Data.Config["generic", "language", "en"] + "]",
+									lipsyncId + ".lipsync");
 
 								// Lipsync data is read from the current language's audio folder.
 								// Without that file the speaker still talks, just without lipsync.

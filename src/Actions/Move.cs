@@ -21,7 +21,7 @@ namespace Ceville.Actions
     /// </summary>
     public class Move : IAction, IInteraction
     {
-        private const string SoundFXBasePath = @"shared\sounds\fx\walk_sounds\";
+        private static readonly string SoundFXBasePath = System.IO.Path.Combine("shared", "sounds", "fx", "walk_sounds") + System.IO.Path.DirectorySeparatorChar;
 
         #region Misc. Static Value
 
@@ -49,7 +49,7 @@ namespace Ceville.Actions
             {
                 case WalkableGroundType.Stone:
                     // The upper bound of Next is exclusive, so this picks stone_1 to stone_5,
-                    // giving for example shared\sounds\fx\walk_sounds\stone_3.wav.
+                    // giving for example shared/sounds/fx/walk_sounds/stone_3.wav.
                     result += "stone_" + RAND.Next(1, 6);
                     break;
                 case WalkableGroundType.Wood:

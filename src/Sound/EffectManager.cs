@@ -145,8 +145,8 @@ namespace Ceville.Sound
                 return null;
 
             // The language folder sits under the audio location, e.g. language "de" gives "<audio
-            // location>\audio\[@de]"; "en" is used when the config has no language entry.
-            string path = Data.GetAudioLocation(shortname) + "\\audio\\[@" + Data.Config["generic", "language", "en"] + "]";
+            // location>/audio/[@de]"; "en" is used when the config has no language entry.
+            string path = System.IO.Path.Combine(Data.GetAudioLocation(shortname), "audio", "[@" + Data.Config["generic", "language", "en"] + "]");
 
             // Speech takes the general effect path, so it is typed Fx and bound to the current
             // line, and Stop or StopLineEffects can end it.

@@ -75,7 +75,7 @@ namespace Ceville.Sound
             string filename;
             // The path is relative to the working directory. When both files exist, the .wav one
             // wins.
-            filename = "shared\\sounds\\fx\\" + shortname;
+            filename = Path.Combine("shared", "sounds", "fx", shortname);
 
             // Ogg or wav?
             if (File.Exists(filename + ".wav")) filename += ".wav";
@@ -94,7 +94,7 @@ namespace Ceville.Sound
         public static Sound PlayEffect(string id, string shortname, float volume, bool loop)
         {
             string filename;
-            filename = "shared\\sounds\\fx\\" + shortname;
+            filename = Path.Combine("shared", "sounds", "fx", shortname);
 
             // Ogg or wav?
             if (File.Exists(filename + ".wav")) filename += ".wav";
@@ -138,8 +138,8 @@ namespace Ceville.Sound
         {
             string filename;
             string introFilename;
-            filename = "shared\\sounds\\music\\" + shortname + ".ogg";
-            introFilename = "shared\\sounds\\music\\" + shortname + "_intro.ogg";
+            filename = Path.Combine("shared", "sounds", "music", shortname + ".ogg");
+            introFilename = Path.Combine("shared", "sounds", "music", shortname + "_intro.ogg");
             // The intro is optional and is passed as null when its file is absent.
             if (!File.Exists(introFilename)) introFilename = null;
 

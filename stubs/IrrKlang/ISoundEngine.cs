@@ -33,11 +33,10 @@ namespace IrrKlang
 
 		/// <summary>
 		/// Null when the file does not exist or is neither a WAV nor an Ogg Vorbis file whose
-		/// length can be read. The game's paths may use Windows' backslashes, as irrKlang takes them.
+		/// length can be read.
 		/// </summary>
 		public ISound Play2D(string soundFileName, bool playLooped, bool startPaused, StreamMode streamMode)
 		{
-			soundFileName = soundFileName.Replace('\\', Path.DirectorySeparatorChar);
 			uint length;
 			if (!File.Exists(soundFileName) || !SoundFile.TryReadLength(soundFileName, out length))
 				return null;

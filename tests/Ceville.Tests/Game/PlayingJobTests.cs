@@ -17,7 +17,7 @@ namespace Ceville.Tests
 		static bool Footstep(string ground)
 		{
 			foreach (SoundManager.Sound sound in (List<SoundManager.Sound>)typeof(SoundManager).GetField("sounds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))
-				if (((string)Castle.Field(sound, "filename")).Contains("walk_sounds\\" + ground + "_"))
+				if (((string)Castle.Field(sound, "filename")).Contains(System.IO.Path.Combine("walk_sounds", ground + "_")))
 					return true;
 			return false;
 		}
