@@ -97,7 +97,7 @@ boxes = {
         "script": "ToggleLight(); ShakeCamera()",
         "letterbox": True,
         1: {"en": "Let's see what this lever does.", "camera": "lever"},
-        2: {"en": "The light has changed!"},
+        2: {"en": "The light has changed!", "sound": "lever"},
     },
     "a0_guard_hello": {
         1: {"en": "Good day!"},

@@ -307,6 +307,37 @@ namespace Ceville.Tests
 			}
 		}
 
+		[Fact]
+		public void ALineWithASpeechFilePlaysItLastsItsLengthAndTalksWithItsLipSyncData()
+		{
+			using (Castle castle = new Castle())
+			{
+				string file = System.IO.Path.Combine("a0_castle", "audio", "[@en]", "a0c#b#a0_bystander_talk#1.ogg");
+				float length = 0;
+				System.DateTime start = System.DateTime.MinValue, end = start;
+				bool playing = false;
+				int phonemes = 0;
+				castle.Then(() => { Data.Config["generic", "skip_dialog"] = "False"; Castle.PutTeam(180, 92); })
+					.Click(new Vector3(180, 30, 120))
+					.Then(() =>
+					{
+						start = System.DateTime.Now;
+						SoundManager.Sound speech = ((List<SoundManager.Sound>)typeof(SoundManager).GetField("sounds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Find(s => (string)Castle.Field(s, "filename") == file);
+						if (speech == null)
+							return false;
+						playing = speech.IsPlaying;
+						length = speech.Length;
+						return true;
+					})
+					.Then(() => phonemes = ((System.Collections.ICollection)Castle.Field(GameObject.Get("ceville").GetFacet<AnimationFacet>().AnimationBlender, "mTalkList")).Count)
+					.Then(() => { end = System.DateTime.Now; return Castle.Line == "Not now, we are talking."; });
+				castle.Play();
+				Assert.True(playing);
+				Assert.InRange((end - start).TotalSeconds, length + 0.1, length + 0.7);
+				Assert.Equal(9, phonemes);
+			}
+		}
+
 		static string Ambients()
 		{
 			List<string> names = new List<string>();
