@@ -21,9 +21,30 @@ pebbles = tuple("a0_pebble%d" % i for i in range(1, 11))
 
 
 def Start():
-    """The first frame of a new visit: the inventories (they need the castle running), the items
-    Ceville brings along, and the chat of the two bystanders."""
-    global ceville_inventory, lilly_inventory
+    """The first frame of a new visit, once the castle is built (building it destroys the entities
+    made before): the characters and objects, the two groups with their inventories (they need the
+    castle running), the items Ceville brings along, and the chat of the two bystanders."""
+    global ceville_group, lilly_group, team, ceville_inventory, lilly_inventory
+    # Ceville, whom Ambrosius follows, and Lilly: two groups, each with an inventory and portraits.
+    Place("ceville", "character.mesh", 0, 100)
+    Place("ambrosius", "character.mesh", -30, 130)
+    Place("lilly", "character.mesh", -200, 100)
+    Place("guard01", "character.mesh", -150, -150)
+    Place("bystander01", "character.mesh", 180, 120)
+    Place("bystander02", "character.mesh", 230, 120)
+    Place("a0_lever", "box.mesh", 120, 0, Mogre.Vector3(0.5, 1.5, 0.5))
+    Place("a0_key", "box.mesh", -40, -40, Mogre.Vector3(0.4, 0.2, 0.4))
+    Place("a0_chest", "box.mesh", 230, -230, Mogre.Vector3(1.5, 1, 1))
+    Place("a0_signpost", "box.mesh", -250, 150, Mogre.Vector3(0.5, 2, 0.5))
+
+    ceville_group = ProtagonistGroup(castle, "ceville", "ambrosius")
+    ceville_group.Name = "ceville"
+    ceville_group.SetGlobalAccessHandles("ceville_group")
+    lilly_group = ProtagonistGroup(castle, "lilly")
+    lilly_group.Name = "lilly"
+    lilly_group.SetGlobalAccessHandles("lilly_group")
+    team = ceville_group.Name
+
     ceville_inventory = Inventory("inventory_ceville", "ceville")
     ceville_inventory.SetGlobalAccessHandles("ceville_inventory")
     ceville_group.Inventory = ceville_inventory
@@ -40,24 +61,6 @@ def Start():
 
 # A new visit: a saved one brings its characters, objects and groups along.
 if castle.ProtagonistGroups is not None:
-    # Ceville, whom Ambrosius follows, and Lilly: two groups, each with an inventory and portraits.
-    Place("ceville", "character.mesh", 0, 100)
-    Place("ambrosius", "character.mesh", -30, 130)
-    Place("lilly", "character.mesh", -200, 100)
-    Place("guard01", "character.mesh", -150, -150)
-    Place("bystander01", "character.mesh", 180, 120)
-    Place("bystander02", "character.mesh", 230, 120)
-    Place("a0_lever", "box.mesh", 120, 0, Mogre.Vector3(0.5, 1.5, 0.5))
-    Place("a0_key", "box.mesh", -40, -40, Mogre.Vector3(0.4, 0.2, 0.4))
-    Place("a0_chest", "box.mesh", 230, -230, Mogre.Vector3(1.5, 1, 1))
-
-    ceville_group = ProtagonistGroup(castle, "ceville", "ambrosius")
-    ceville_group.Name = "ceville"
-    ceville_group.SetGlobalAccessHandles("ceville_group")
-    lilly_group = ProtagonistGroup(castle, "lilly")
-    lilly_group.Name = "lilly"
-    lilly_group.SetGlobalAccessHandles("lilly_group")
-    team = ceville_group.Name
     Schedule(Start())
 
 
@@ -202,8 +205,6 @@ combinations = Combinations({
 # The way to the world map (ModeMap): using the signpost opens it.
 from Ceville import ModeMap
 
-if castle.ProtagonistGroups is not None:
-    Place("a0_signpost", "box.mesh", -250, 150, Mogre.Vector3(0.5, 2, 0.5))
 rail_camera["visible"] = ("a0_signpost",)
 interactions["a0_signpost"] = {
     "name": {"en": "the signpost"},

@@ -6,10 +6,11 @@ from Ceville.GameObjects import MeshFacet, AnimationFacet
 dwarves = Location.CurrentlyLoadingLocation
 dwarves.Context = "dwarves"
 
-# Entered again, the location gets its objects and its group back from the state it was left in
-# (Location.LoadLocationState), and has no groups yet while this runs: they are made on the first
-# visit only.
-if dwarves.ProtagonistGroups is not None:
+
+def Start():
+    """The first frame of a first visit, once the location is built (building it destroys the
+    entities made before): Ceville, the signpost, and Ceville's group with its inventory."""
+    global ceville_group, ceville_inventory
     MeshFacet("ceville", dwarves, "character.mesh", Mogre.Vector3(0, 0, 100), Mogre.Quaternion.IDENTITY)
     AnimationFacet("ceville", dwarves)
     MeshFacet("a2d_signpost", dwarves, "box.mesh", Mogre.Vector3(-200, 0, 150), Mogre.Quaternion.IDENTITY).SetScale(Mogre.Vector3(0.5, 2, 0.5))
@@ -20,6 +21,14 @@ if dwarves.ProtagonistGroups is not None:
     ceville_inventory = Inventory("inventory_ceville", "ceville")
     ceville_inventory.SetGlobalAccessHandles("ceville_inventory")
     ceville_group.Inventory = ceville_inventory
+    yield None
+
+
+# Entered again, the location gets its objects and its group back from the state it was left in
+# (Location.LoadLocationState), and has no groups yet while this runs: they are made on the first
+# visit only.
+if dwarves.ProtagonistGroups is not None:
+    Schedule(Start())
 
 
 def OpenMap():

@@ -32,8 +32,9 @@ namespace Ceville.Tests
 			ForgetOverlayManagers();
 			Game = new GameSession(GameSession.English + "skip_dialog=True\n");
 			Then(() => { Game.ControlClick(MenuAt1024.NewGame); return true; });
-			// The castle's script sets up the inventories in the castle's first frame.
+			// The castle's script sets up its objects, groups and inventories in the castle's first frame.
 			Then(() => Location.ActiveLocation != null && Location.ActiveLocation.Name == "a0_castle"
+				&& Location.ActiveLocation.ProtagonistGroups.CurrentGroup != null
 				&& Location.ActiveLocation.ProtagonistGroups.CurrentGroup.Inventory != null);
 		}
 

@@ -32,6 +32,24 @@ namespace Ceville.Tests
 		}
 
 		[Fact]
+		public void NewGameGivesTheCastlesObjectsLiveEntitiesInItsScene()
+		{
+			using (Castle castle = new Castle())
+			{
+				List<string> meshes = null, dead = null;
+				castle.Then(() =>
+				{
+					meshes = new List<string>(GameObject.Ids).FindAll(id => Castle.Mesh(id) != null);
+					dead = meshes.FindAll(id => Castle.Mesh(id).Entity.IsDisposed || !Location.ActiveLocation.SceneManager.HasEntity(id));
+				});
+				castle.Play();
+				Assert.Contains("bystander01", meshes);
+				Assert.Contains("a0_signpost", meshes);
+				Assert.Empty(dead);
+			}
+		}
+
+		[Fact]
 		public void ClicksOnTheGroundWalkOrRunTheTeamWithFootstepsAndOffTheWalkableGroundToItsEdgeOrNowhere()
 		{
 			using (Castle castle = new Castle())
