@@ -1,7 +1,7 @@
 # The castle's script: its characters and their groups, its objects, its light, its dialog boxes,
 # the interactions of its objects and its item combinations (InteractionManager).
 from Ceville import Location, ProtagonistGroup, Inventory, ModeGame
-from Ceville.GameObjects import GameObject, MeshFacet, AnimationFacet
+from Ceville.GameObjects import GameObject, MeshFacet, AnimationFacet, LookatFacet
 from Ceville.Sound import SongManager, AmbientManager
 
 castle = Location.CurrentlyLoadingLocation
@@ -14,6 +14,8 @@ def Place(id, mesh, x, z, scale=None):
         facet.SetScale(scale)
     if mesh == "character.mesh":
         AnimationFacet(id, castle)
+        # The head follows the talk.
+        LookatFacet(id)
 
 
 # Pebbles fill Ceville's inventory bar beyond one page.
@@ -184,7 +186,8 @@ interactions = {
     "bystander01": {
         "type": "person",
         "name": {"en": "the bystander"},
-        "position": Mogre.Vector3(180, 0, 90),
+        # In front of him and to the side, where he turns his head to whoever talks to him.
+        "position": Mogre.Vector3(210, 0, 150),
         "use": "a0_bystander_talk",
         "look": {1: {"en": "He is chatting with his friend."}},
     },

@@ -15,7 +15,7 @@ namespace Ceville.GameObjects {
     /// optionally turns the body toward the first fixation.
     /// </summary>
     [Serializable]
-    public class LookatFacet : BaseFacet, IAdvancingFacet {
+    public class LookatFacet : BaseFacet, IAdvancingFacet, ISerializable {
         private readonly Location location;
         private readonly MeshFacet posFac;
         private readonly AnimationBlender blender;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using Ceville.Actions;
 using Ceville.GameObjects;
@@ -322,6 +323,39 @@ namespace Ceville.Tests
 				Assert.True(afterTalk);
 				Assert.False(inCloseup);
 				Assert.Equal("", closeupAmbient);
+			}
+		}
+
+		/// <summary>
+		/// How much more a character's head bone looks at another than its bind pose does (the
+		/// cosines' difference).
+		/// </summary>
+		static float HeadTurnedTo(string id, string other)
+		{
+			Vector3 to = Castle.Mesh(other).Position - Castle.Mesh(id).Position;
+			to.Normalise();
+			Vector3 look = Castle.Mesh(id).Orientation * (Castle.Mesh(id).Entity.Skeleton.GetBone("bone_head")._getFullTransform().Extract3x3Matrix() * Vector3.UNIT_Z);
+			return look.DotProduct(to) - (Castle.Mesh(id).Orientation * Vector3.UNIT_Z).DotProduct(to);
+		}
+
+		[Fact]
+		public void TalkTurnsTheListenersHeadToTheSpeakerAndLetsItGoAfterAndTheCastleStillSaves()
+		{
+			using (Castle castle = new Castle())
+			{
+				Bone head = null;
+				float turned = 0;
+				string save = Path.Combine(GameSession.Personal, "save", "0", GameData.SAVEGAME_FILENAME);
+				castle.Then(() => { head = Castle.Mesh("bystander01").Entity.Skeleton.GetBone("bone_head"); Castle.PutTeam(250, 180); })
+					.Click(new Vector3(180, 30, 120))
+					.Then(() => Castle.Mode.Scripted)
+					.Then(() => { turned = System.Math.Max(turned, HeadTurnedTo("bystander01", "ceville")); return !Castle.Mode.Scripted; })
+					.Then(() => !(bool)Castle.Field(head, "_manuallyControlled") && head.Orientation == head.InitialOrientation)
+					.Key(Keys.F5)
+					.Then(() => File.Exists(save));
+				castle.Play();
+				Assert.Contains("Not now, we are talking.", castle.Lines);
+				Assert.InRange(turned, 0.1f, 1);
 			}
 		}
 
