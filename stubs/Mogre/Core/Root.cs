@@ -115,7 +115,8 @@ namespace Mogre
         }
 
         /// <summary>
-        /// Raises FrameStarted with the seconds since the last frame, then updates every render
+        /// Raises FrameStarted with the seconds since the last frame, advances the particle systems
+        /// that hang in a scene by them (Ogre's frame time controllers), then updates every render
         /// target that is auto-updated (render textures before windows, as Ogre orders them).
         /// Gives false when a listener asked to stop.
         /// </summary>
@@ -133,6 +134,8 @@ namespace Mogre
                     go &= h(evt);
             if (!go)
                 return false;
+            foreach (SceneManager sm in sceneManagers.ToArray())
+                sm._updateParticleSystems(evt.timeSinceLastFrame);
             RenderTarget[] targets = RenderSystem._targets.ToArray();
             foreach (RenderTarget t in targets.Where(t => !(t is RenderWindow)).Concat(targets.Where(t => t is RenderWindow)))
                 if (t.IsAutoUpdated && t.IsActive && !t.IsDisposed)

@@ -1,7 +1,8 @@
 // Stand-in for the Mogre renderer (Ogre3D for .NET): particle systems, their emitters and particles,
 // and the manager of the templates read from `.particle` scripts. Particles are simulated (emission,
-// motion along their direction, time to live) so that counts and bounds behave; nothing is drawn,
-// and affectors are not applied.
+// motion along their direction, time to live) so that counts and bounds behave; a system that hangs in
+// a scene advances with every rendered frame (Root.RenderOneFrame); nothing is drawn, and affectors
+// are not applied.
 using System;
 using System.Collections.Generic;
 

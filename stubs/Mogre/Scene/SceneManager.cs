@@ -310,6 +310,14 @@ namespace Mogre
             destroyAll(particleSystems);
         }
 
+        /// <summary>Advances the particle systems that hang on a node or a bone (a rendered frame's time).</summary>
+        internal void _updateParticleSystems(float time)
+        {
+            foreach (ParticleSystem ps in new List<ParticleSystem>(particleSystems.Values))
+                if (ps.ParentSceneNode != null)
+                    ps._update(time);
+        }
+
         public StaticGeometry CreateStaticGeometry(string sgName)
         {
             if (staticGeometries.ContainsKey(sgName))

@@ -359,6 +359,16 @@ namespace Ceville.Tests
 			}
 		}
 
+		[Fact]
+		public void TheCastlesParticleSystemEmitsAsFramesAreRendered()
+		{
+			using (Castle castle = new Castle())
+			{
+				castle.Then(() => GameObject.Get("a0_smoke").GetFacet<ParticleFacet>().ParticleSystemInt.NumParticles > 0);
+				castle.Play();
+			}
+		}
+
 		static string Ambients()
 		{
 			List<string> names = new List<string>();
