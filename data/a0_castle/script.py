@@ -1,7 +1,7 @@
 # The castle's script: its characters and their groups, its objects, its light, its dialog boxes,
 # the interactions of its objects and its item combinations (InteractionManager).
 from Ceville import Location, ProtagonistGroup, Inventory, ModeGame
-from Ceville.GameObjects import GameObject, MeshFacet, AnimationFacet, LookatFacet
+from Ceville.GameObjects import GameObject, MeshFacet, AnimationFacet, LookatFacet, ReflectionFacet
 from Ceville.Sound import SongManager, AmbientManager
 
 castle = Location.CurrentlyLoadingLocation
@@ -37,6 +37,9 @@ def Start():
     Place("a0_lever", "box.mesh", 120, 0, Mogre.Vector3(0.5, 1.5, 0.5))
     Place("a0_key", "box.mesh", -40, -40, Mogre.Vector3(0.4, 0.2, 0.4))
     Place("a0_chest", "box.mesh", 230, -230, Mogre.Vector3(1.5, 1, 1))
+    # The chest's lid (20 high) mirrors the hall.
+    GameObject.Get("a0_chest").GetFacet[MeshFacet]().EntitySetMaterialName("a0_castle/chest")
+    ReflectionFacet("a0_chest", Mogre.Vector3.UNIT_Y, -20, 256, "a0_castle/chest", 1)
     Place("a0_signpost", "box.mesh", -250, 150, Mogre.Vector3(0.5, 2, 0.5))
 
     ceville_group = ProtagonistGroup(castle, "ceville", "ambrosius")

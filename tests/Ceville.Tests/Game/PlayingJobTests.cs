@@ -369,6 +369,27 @@ namespace Ceville.Tests
 			}
 		}
 
+		[Fact]
+		public void TheChestsReflectionCameraTakesTheGameCamerasViewMirroredByTheLid()
+		{
+			using (Castle castle = new Castle())
+			{
+				Plane lid = new Plane();
+				castle.Then(() =>
+				{
+					Camera mirror = (Camera)Castle.Field(GameObject.Get("a0_chest").GetFacet<ReflectionFacet>(), "mReflectionCamera");
+					Camera view = Ogre.Instance.RenderWindowManager.window.GetViewport(0).Camera;
+					lid = (Plane)Castle.Field(mirror, "reflectPlane");
+					return (mirror.Position - view.Position).Length < 0.01f && mirror.Direction.DotProduct(view.Direction) > 0.9999f
+						&& System.Math.Abs(mirror.FOVy.ValueRadians - view.FOVy.ValueRadians) < 0.0001f;
+				});
+				castle.Play();
+				Assert.Equal(-20, lid.d);
+				Assert.Equal("a0_chest", ((MaterialPtr)MaterialManager.Singleton.GetByName(Castle.Mesh("a0_chest").Entity.GetSubEntity(0).MaterialName))
+					.GetTechnique("reflection_technique").GetPass("reflection_pass").GetTextureUnitState(0).TextureName);
+			}
+		}
+
 		static string Ambients()
 		{
 			List<string> names = new List<string>();
