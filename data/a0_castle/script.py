@@ -1,7 +1,7 @@
 # The castle's script: its characters and their groups, its objects, its light, its dialog boxes,
 # the interactions of its objects and its item combinations (InteractionManager).
 from Ceville import Location, ProtagonistGroup, Inventory, ModeGame
-from Ceville.GameObjects import GameObject, MeshFacet, AnimationFacet, LookatFacet, ReflectionFacet
+from Ceville.GameObjects import GameObject, MeshFacet, AnimationFacet, LookatFacet, ReflectionFacet, ColourModulationFacet
 from Ceville.Sound import SongManager, AmbientManager
 
 castle = Location.CurrentlyLoadingLocation
@@ -35,6 +35,8 @@ def Start():
     Place("bystander01", "character.mesh", 180, 120)
     Place("bystander02", "character.mesh", 230, 120)
     Place("a0_lever", "box.mesh", 120, 0, Mogre.Vector3(0.5, 1.5, 0.5))
+    GameObject.Get("a0_lever").GetFacet[MeshFacet]().EntitySetMaterialName("a0_castle/lever")
+    ColourModulationFacet("a0_lever")
     Place("a0_key", "box.mesh", -40, -40, Mogre.Vector3(0.4, 0.2, 0.4))
     Place("a0_chest", "box.mesh", 230, -230, Mogre.Vector3(1.5, 1, 1))
     # The chest's lid (20 high) mirrors the hall.
@@ -92,8 +94,12 @@ def Take(id):
 
 
 def ToggleLight():
-    """The lever switches the light between two of the contexts the game knows."""
+    """The lever switches the light between two of the contexts the game knows; in the hall's light
+    the lever fades."""
     castle.Context = "hall" if castle.Context == "castle" else "castle"
+    lever = GameObject.Get("a0_lever").GetFacet[ColourModulationFacet]()
+    lever.SetColour(3, 0.5 if castle.Context == "hall" else 1.0)
+    lever.SetColourModulation()
 
 
 def ShakeCamera():

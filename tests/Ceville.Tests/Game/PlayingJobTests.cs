@@ -390,6 +390,21 @@ namespace Ceville.Tests
 			}
 		}
 
+		[Fact]
+		public void UsingTheLeverFadesItsMaterialThroughItsColourModulation()
+		{
+			using (Castle castle = new Castle())
+			{
+				castle.Then(() => Castle.PutTeam(100, 25))
+					.Click(new Vector3(120, 15, 0))
+					.Then(() => castle.Lines.Contains("The light has changed!") && !Castle.Mode.Scripted);
+				castle.Play();
+				MaterialPtr material = (MaterialPtr)MaterialManager.Singleton.GetByName(Castle.Mesh("a0_lever").Entity.GetSubEntity(0).MaterialName);
+				Assert.Equal(0.5f, material.GetTechnique(0).GetPass(0).GetTextureUnitState("alphablend").AlphaBlendMode.alphaArg1);
+				Assert.Equal(0.5f, GameObject.Get("a0_lever").GetFacet<ColourModulationFacet>().GetColour(3));
+			}
+		}
+
 		static string Ambients()
 		{
 			List<string> names = new List<string>();
