@@ -35,13 +35,13 @@ def Start():
     Place("bystander01", "character.mesh", 180, 120)
     Place("bystander02", "character.mesh", 230, 120)
     Place("a0_lever", "box.mesh", 120, 0, Mogre.Vector3(0.5, 1.5, 0.5))
-    GameObject.Get("a0_lever").GetFacet[MeshFacet]().EntitySetMaterialName("a0_castle/lever")
+    GameObject.Get("a0_lever").GetFacet[MeshFacet]().EntitySetMaterialName("a0_castle/lever_alpha4")
     ColourModulationFacet("a0_lever")
     Place("a0_key", "box.mesh", -40, -40, Mogre.Vector3(0.4, 0.2, 0.4))
     Place("a0_chest", "box.mesh", 230, -230, Mogre.Vector3(1.5, 1, 1))
     # The chest's lid (20 high) mirrors the hall.
-    GameObject.Get("a0_chest").GetFacet[MeshFacet]().EntitySetMaterialName("a0_castle/chest")
-    ReflectionFacet("a0_chest", Mogre.Vector3.UNIT_Y, -20, 256, "a0_castle/chest", 1)
+    GameObject.Get("a0_chest").GetFacet[MeshFacet]().EntitySetMaterialName("a0_castle/chest_alpha")
+    ReflectionFacet("a0_chest", Mogre.Vector3.UNIT_Y, -20, 256, "a0_castle/chest_alpha", 1)
     Place("a0_signpost", "box.mesh", -250, 150, Mogre.Vector3(0.5, 2, 0.5))
 
     ceville_group = ProtagonistGroup(castle, "ceville", "ambrosius")

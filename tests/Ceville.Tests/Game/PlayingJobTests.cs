@@ -405,6 +405,21 @@ namespace Ceville.Tests
 			}
 		}
 
+		[Fact]
+		public void TheCastlesAlphaMaterialsGetTheirBlendingWhenItsResourcesLoad()
+		{
+			using (Castle castle = new Castle())
+			{
+				castle.Play();
+				Pass hard = ((MaterialPtr)MaterialManager.Singleton.GetByName("a0_castle/chest_alpha")).GetTechnique(0).GetPass(0);
+				Pass soft = ((MaterialPtr)MaterialManager.Singleton.GetByName("a0_castle/lever_alpha4")).GetTechnique(0).GetPass(0);
+				Assert.Equal(CompareFunction.CMPF_GREATER_EQUAL, Castle.Field(hard, "_alphaRejectFunction"));
+				Assert.Equal((byte)128, Castle.Field(hard, "_alphaRejectValue"));
+				Assert.Equal(SceneBlendType.SBT_TRANSPARENT_ALPHA, Castle.Field(soft, "_sceneBlend"));
+				Assert.False(soft.DepthWriteEnabled);
+			}
+		}
+
 		static string Ambients()
 		{
 			List<string> names = new List<string>();
