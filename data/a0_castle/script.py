@@ -35,6 +35,7 @@ def Start():
     Place("bystander01", "character.mesh", 180, 120)
     Place("bystander02", "character.mesh", 230, 120)
     Place("a0_lever", "box.mesh", 120, 0, Mogre.Vector3(0.5, 1.5, 0.5))
+    # The lever fades in the hall's light (ToggleLight).
     GameObject.Get("a0_lever").GetFacet[MeshFacet]().EntitySetMaterialName("a0_castle/lever_alpha4")
     ColourModulationFacet("a0_lever")
     Place("a0_key", "box.mesh", -40, -40, Mogre.Vector3(0.4, 0.2, 0.4))
