@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using Ceville.Actions;
 using Ceville.GameObjects;
@@ -28,6 +29,24 @@ namespace Ceville.Tests
 			{
 				object chat = ((System.Collections.IDictionary)Castle.Field(Location.ActiveLocation.BackgroundInteractions, "interactions"))["a0_bystanders_chat"];
 				return (bool)chat.GetType().GetProperty("Active").GetValue(chat, null);
+			}
+		}
+
+		[Fact]
+		public void NewGameGivesTheCastlesObjectsLiveEntitiesInItsScene()
+		{
+			using (Castle castle = new Castle())
+			{
+				List<string> meshes = null, dead = null;
+				castle.Then(() =>
+				{
+					meshes = new List<string>(GameObject.Ids).FindAll(id => Castle.Mesh(id) != null);
+					dead = meshes.FindAll(id => Castle.Mesh(id).Entity.IsDisposed);
+				});
+				castle.Play();
+				Assert.Contains("bystander01", meshes);
+				Assert.Contains("a0_signpost", meshes);
+				Assert.Empty(dead);
 			}
 		}
 
@@ -336,6 +355,100 @@ namespace Ceville.Tests
 				Assert.True(playing);
 				Assert.InRange((end - start).TotalSeconds, length + 0.1, length + 0.7);
 				Assert.Equal(9, phonemes);
+			}
+		}
+
+		/// <summary>
+		/// How much more a character's head bone looks at another than its bind pose does (the
+		/// cosines' difference).
+		/// </summary>
+		static float HeadTurnedTo(string id, string other)
+		{
+			Vector3 to = Castle.Mesh(other).Position - Castle.Mesh(id).Position;
+			to.Normalise();
+			Vector3 look = Castle.Mesh(id).Orientation * (Castle.Mesh(id).Entity.Skeleton.GetBone("bone_head")._getFullTransform().Extract3x3Matrix() * Vector3.UNIT_Z);
+			return look.DotProduct(to) - (Castle.Mesh(id).Orientation * Vector3.UNIT_Z).DotProduct(to);
+		}
+
+		[Fact]
+		public void TalkTurnsTheListenersHeadToTheSpeakerAndLetsItGoAfterAndTheCastleStillSaves()
+		{
+			using (Castle castle = new Castle())
+			{
+				Bone head = null;
+				float turned = 0;
+				string save = Path.Combine(GameSession.Personal, "save", "0", GameData.SAVEGAME_FILENAME);
+				castle.Then(() => { head = Castle.Mesh("bystander01").Entity.Skeleton.GetBone("bone_head"); Castle.PutTeam(250, 180); })
+					.Click(new Vector3(180, 30, 120))
+					.Then(() => Castle.Mode.Scripted)
+					.Then(() => { turned = System.Math.Max(turned, HeadTurnedTo("bystander01", "ceville")); return !Castle.Mode.Scripted; })
+					.Then(() => !(bool)Castle.Field(head, "_manuallyControlled") && head.Orientation == head.InitialOrientation)
+					.Key(Keys.F5)
+					.Then(() => File.Exists(save));
+				castle.Play();
+				Assert.Contains("Not now, we are talking.", castle.Lines);
+				Assert.InRange(turned, 0.1f, 1);
+			}
+		}
+
+		[Fact]
+		public void TheCastlesParticleSystemEmitsAsFramesAreRendered()
+		{
+			using (Castle castle = new Castle())
+			{
+				castle.Then(() => GameObject.Get("a0_smoke").GetFacet<ParticleFacet>().ParticleSystemInt.NumParticles > 0);
+				castle.Play();
+			}
+		}
+
+		[Fact]
+		public void TheChestsReflectionCameraTakesTheGameCamerasViewMirroredByTheLid()
+		{
+			using (Castle castle = new Castle())
+			{
+				Plane lid = new Plane();
+				castle.Then(() =>
+				{
+					Camera mirror = (Camera)Castle.Field(GameObject.Get("a0_chest").GetFacet<ReflectionFacet>(), "mReflectionCamera");
+					Camera view = Ogre.Instance.RenderWindowManager.window.GetViewport(0).Camera;
+					lid = (Plane)Castle.Field(mirror, "reflectPlane");
+					return (mirror.Position - view.Position).Length < 0.01f && mirror.Direction.DotProduct(view.Direction) > 0.9999f
+						&& System.Math.Abs(mirror.FOVy.ValueRadians - view.FOVy.ValueRadians) < 0.0001f;
+				});
+				castle.Play();
+				Assert.Equal(-20, lid.d);
+				Assert.Equal("a0_chest", ((MaterialPtr)MaterialManager.Singleton.GetByName(Castle.Mesh("a0_chest").Entity.GetSubEntity(0).MaterialName))
+					.GetTechnique("reflection_technique").GetPass("reflection_pass").GetTextureUnitState(0).TextureName);
+			}
+		}
+
+		[Fact]
+		public void UsingTheLeverFadesItsMaterialThroughItsColourModulation()
+		{
+			using (Castle castle = new Castle())
+			{
+				castle.Then(() => Castle.PutTeam(100, 25))
+					.Click(new Vector3(120, 15, 0))
+					.Then(() => castle.Lines.Contains("The light has changed!") && !Castle.Mode.Scripted);
+				castle.Play();
+				MaterialPtr material = (MaterialPtr)MaterialManager.Singleton.GetByName(Castle.Mesh("a0_lever").Entity.GetSubEntity(0).MaterialName);
+				Assert.Equal(0.5f, material.GetTechnique(0).GetPass(0).GetTextureUnitState("alphablend").AlphaBlendMode.alphaArg1);
+				Assert.Equal(0.5f, GameObject.Get("a0_lever").GetFacet<ColourModulationFacet>().GetColour(3));
+			}
+		}
+
+		[Fact]
+		public void TheCastlesAlphaMaterialsGetTheirBlendingWhenItsResourcesLoad()
+		{
+			using (Castle castle = new Castle())
+			{
+				castle.Play();
+				Pass hard = ((MaterialPtr)MaterialManager.Singleton.GetByName("a0_castle/chest_alpha")).GetTechnique(0).GetPass(0);
+				Pass soft = ((MaterialPtr)MaterialManager.Singleton.GetByName("a0_castle/lever_alpha4")).GetTechnique(0).GetPass(0);
+				Assert.Equal(CompareFunction.CMPF_GREATER_EQUAL, Castle.Field(hard, "_alphaRejectFunction"));
+				Assert.Equal((byte)128, Castle.Field(hard, "_alphaRejectValue"));
+				Assert.Equal(SceneBlendType.SBT_TRANSPARENT_ALPHA, Castle.Field(soft, "_sceneBlend"));
+				Assert.False(soft.DepthWriteEnabled);
 			}
 		}
 

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using Ceville.GameObjects;
 using Ceville.Menu;
 using Ceville.Sound;
 using Xunit;
@@ -205,7 +206,12 @@ namespace Ceville.Tests
 		public void Dispose()
 		{
 			if (!exited)
+			{
+				// The game objects go with their overlays, as when a location is left, before the
+				// program ends; they would outlast it in this process.
+				GameObject.Clear();
 				Exit();
+			}
 			typeof(Ogre).GetField("instance", Static).SetValue(null, null);
 			Environment.CurrentDirectory = oldDirectory;
 			Directory.Delete(Personal, true);
