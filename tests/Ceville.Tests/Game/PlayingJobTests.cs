@@ -15,10 +15,18 @@ namespace Ceville.Tests
 	/// </summary>
 	public class PlayingJobTests
 	{
+		/// <summary>
+		/// The sounds the sound manager has made.
+		/// </summary>
+		static List<SoundManager.Sound> Sounds
+		{
+			get { return (List<SoundManager.Sound>)typeof(SoundManager).GetField("sounds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null); }
+		}
+
 		static bool Footstep(string ground)
 		{
-			foreach (SoundManager.Sound sound in (List<SoundManager.Sound>)typeof(SoundManager).GetField("sounds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null))
-				if (((string)Castle.Field(sound, "filename")).Contains(System.IO.Path.Combine("walk_sounds", ground + "_")))
+			foreach (SoundManager.Sound sound in Sounds)
+				if (((string)Castle.Field(sound, "filename")).Contains(Path.Combine("walk_sounds", ground + "_")))
 					return true;
 			return false;
 		}
@@ -332,7 +340,7 @@ namespace Ceville.Tests
 		{
 			using (Castle castle = new Castle())
 			{
-				string file = System.IO.Path.Combine("a0_castle", "audio", "[@en]", "a0c#b#a0_bystander_talk#1.ogg");
+				string file = Path.Combine("a0_castle", "audio", "[@en]", "a0c#b#a0_bystander_talk#1.ogg");
 				float length = 0;
 				System.DateTime start = System.DateTime.MinValue, end = start;
 				bool playing = false;
@@ -342,7 +350,7 @@ namespace Ceville.Tests
 					.Then(() =>
 					{
 						start = System.DateTime.Now;
-						SoundManager.Sound speech = ((List<SoundManager.Sound>)typeof(SoundManager).GetField("sounds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Find(s => (string)Castle.Field(s, "filename") == file);
+						SoundManager.Sound speech = Sounds.Find(s => (string)Castle.Field(s, "filename") == file);
 						if (speech == null)
 							return false;
 						playing = speech.IsPlaying;
