@@ -1,6 +1,5 @@
 // Stand-in for the Mogre renderer (Ogre3D for .NET): fonts declared in .fontdef scripts. Glyph
-// aspect ratios come from the script's "glyph" lines (image fonts); other glyphs get a plausible
-// width for a proportional font.
+// aspect ratios come from the script's "glyph" lines (image fonts); other glyphs have aspect 1.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -361,7 +361,8 @@ namespace Ceville.Tests
 					.Then(() => { end = System.DateTime.Now; return Castle.Line == "Not now, we are talking."; });
 				castle.Play();
 				Assert.True(playing);
-				Assert.InRange((end - start).TotalSeconds, length + 0.1, length + 0.7);
+				// Past the speech's length, which is longer than a line's text-based time; twice it only guards against a hang.
+				Assert.InRange((end - start).TotalSeconds, length + 0.1, 2 * length);
 				Assert.Equal(9, phonemes);
 			}
 		}

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 using Ceville.Menu;
@@ -26,22 +27,23 @@ namespace Ceville.Tests.Saves
 				S.Keys(game, Keys.Return, Keys.Escape);
 				Assert.Empty(S.Savegames());
 				S.Keys(game, Keys.Return);
-				S.Type("At the lever");
+				S.Type("Before the lever");
 				S.Keys(game, Keys.Return);
 
 				string saved = Assert.Single(S.Savegames());
 				Assert.True(File.Exists(Path.Combine(saved, GameData.SAVEGAME_FILENAME)));
 				Assert.True(File.Exists(Path.Combine(saved, GameData.SAVEGAME_SCREENSHOT_FILENAME)));
-				Assert.Equal("At the lever", S.Title(saved));
+				Assert.Equal("Before the lever", S.Title(saved));
 				Assert.IsType<ModeGame>(S.CurrentMode);
 
 				// An existing savegame (the second row) is saved over, its title offered again.
 				S.Keys(game, Keys.Escape);
 				S.Click(game, S.Board(3));
+				Assert.Matches(@"^Before the lever \d{4}-\d\d-\d\d \d\d:\d\d$", ((List<MenuTextButton>)S.Page["stub_buttons"])[1].Text);
 				S.Click(game, S.Row(1));
 				S.Keys(game, Keys.Return, Keys.Return);
 				Assert.Equal(saved, Assert.Single(S.Savegames()));
-				Assert.Equal("At the lever", S.Title(saved));
+				Assert.Equal("Before the lever", S.Title(saved));
 				Assert.IsType<ModeGame>(S.CurrentMode);
 			}
 		}
