@@ -80,7 +80,8 @@ namespace Ceville.GameObjects
 			// The setter changes registration only when the value differs. The field starts true,
 			// so passing true leaves the facet set unchanged here.
 			this.Pickable = pickable;
-			this.Advancer = null;
+			// BaseFacet registered it under all its interfaces; it advances only once an Advancer is set.
+			GameObject.Get(this.Id).RemoveFacet(this, typeof(IAdvancingFacet));
 
 			AddToDefaultOverlay(overlayElement, zorder);
 		}
@@ -460,6 +461,7 @@ namespace Ceville.GameObjects
 		protected OverlayFacet(SerializationInfo info, StreamingContext context)
 			: base((string)info.GetValue("id", typeof(string)))
 		{
+			GameObject.Get(this.Id).RemoveFacet(this, typeof(IAdvancingFacet));
 		}
 
 		public void GetObjectData(SerializationInfo info, StreamingContext context)

@@ -66,5 +66,19 @@ namespace Ceville.Tests
             Assert.Equal(1.5f, second.Total);
             GameObject.Destroy("registry_ticker");
         }
+
+        [Fact]
+        public void AnOverlayFacetsAdvancerGetsAFramesTimeOnce()
+        {
+            float total = 0;
+            OverlayElement panel = OverlayManager.Singleton.CreateOverlayElement("Panel", "registry_overlay_panel");
+            OverlayFacet overlay = new OverlayFacet("registry_overlay", panel, true);
+            overlay.Advancer = (facet, time) => total += time;
+
+            GameObject.AdvanceFacets(0.5f);
+
+            Assert.Equal(0.5f, total);
+            GameObject.Destroy("registry_overlay");
+        }
     }
 }
