@@ -623,8 +623,12 @@ namespace Ceville.Actions
 							// One interrupted move cancels the whole interaction, including the
 							// moves of the other characters.
 							if (preInteractionMoves[moveIndex] is Move && ((Move)preInteractionMoves[moveIndex]).Interrupted) {
-								foreach (Move m in preInteractionMoves) {
-									m.Break();
+								foreach (IAction a in preInteractionMoves) {
+									if (a is Move) {
+										((Move)a).Break();
+									} else if (a is Turn) {
+										((Turn)a).Break(true);
+									}
 								}
 								CleanUp();
 								return null;
