@@ -102,6 +102,12 @@ namespace Ceville.Actions
 			Quaternion camOri;
 			Single aspectRatio;
 
+			if (GameObject.Get(id).GetFacet<IWorldpositionFacet>() == null)
+				return new Turn(id, animation, acceleration)
+				{
+					constructorParameters = new object[] {"ToCamera", id, animation, acceleration}
+				};
+
 			// Without a camera, the target is the current orientation. That gives a zero angle, so
 			// the action ends at initialisation.
 			if (Ogre.Instance.RenderWindowManager.GetCurrentCamera(out camPos, out camOri, out aspectRatio))
