@@ -229,7 +229,7 @@ namespace Ceville.Animation
             }
             if (speed < 0)
             {
-                return AssociatedAnimationState.TimePosition / speed;
+                return AssociatedAnimationState.TimePosition / -speed;
             }
             return (AssociatedAnimationState.Length - AssociatedAnimationState.TimePosition) / speed;
         }
