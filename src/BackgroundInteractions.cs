@@ -125,7 +125,8 @@ namespace Ceville
 
             public void FastForwardToCheckpoint()
             {
-                interaction.BreakSoft();
+                if (interaction != null)
+                    interaction.BreakSoft();
             }
 
             #region ISerializable Members
