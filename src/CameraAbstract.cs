@@ -152,11 +152,15 @@ namespace Ceville
 		}
 		
 		/// <summary>
-		/// Adopts the viewport's camera without copying its state into the fields.
+		/// Adopts the viewport's camera without copying its state into the fields. The camera
+		/// takes the pose held in the fields, as a camera made by AddViewport does.
 		/// </summary>
 		internal void SetAssociatedViewport(Viewport existVp)
 		{
 			cameraThatDoesntBelongToMe = existVp.Camera;
+			Position = position;
+			Orientation = orientation;
+			FOVy = fovY;
 		}
 
 		#region IDisposable Members
