@@ -74,8 +74,8 @@ namespace Ceville
         private Vector3 lastTarget;
 
         /// <summary>
-        /// Corner rotation found for each quad by GetRot. Keyed by the quad's index tuple and
-        /// emptied on Reset.
+        /// Corner rotation found for each quad by GetRot. Keyed by the quad's corner trigger points
+        /// and emptied on Reset.
         /// </summary>
         private Dictionary<PythonTuple, int> rots = new Dictionary<PythonTuple, int>();
 
@@ -172,6 +172,8 @@ namespace Ceville
                     cams[i]["z"] = 100f;
                     cameras[i + 1] = cams[i];
                 }
+                data = content;
+                this.Context = "default";
             }
         }
 
@@ -800,7 +802,7 @@ namespace Ceville
             Vector2 T = P2 - P3;
             Vector2 U = P1 - P2 + S;
             float a = S.y * U.x - U.y * S.x;
-            float b = R.y * S.x + S.y * T.x - T.y * S.x - U.y * R.x;
+            float b = R.y * U.x + S.y * T.x - T.y * S.x - U.y * R.x;
             float c = R.y * T.x - T.y * R.x;
 
             float x1, x2;
@@ -837,7 +839,8 @@ namespace Ceville
             // Tries each of the four rotations until the quad's centroid maps to roughly the
             // middle, with f and e both within 0.1 of 0.5.
             int rot;
-            if (rots.TryGetValue(quad, out rot)) return rot;
+            PythonTuple key = new PythonTuple(new object[] { nodes[0]["trigger"], nodes[1]["trigger"], nodes[2]["trigger"], nodes[3]["trigger"] });
+            if (rots.TryGetValue(key, out rot)) return rot;
 
             rot = 0;
             for (; rot < 4; ++rot)
@@ -850,13 +853,13 @@ namespace Ceville
                 CalcParameters((new Vector2(A.x + B.x + C.x + D.x, A.y + B.y + C.y + D.y)) * 0.25f, nodes, rot, out f, out e);
                 if ((System.Math.Abs(e - 0.5) < 0.1) && (System.Math.Abs(f - 0.5) < 0.1))
                 {
-                    rots.Add(quad, rot);
+                    rots.Add(key, rot);
                     return rot;
                 }
             }
             Console.WriteLine("Error in CameraInterpolation quad " + quad + ": no possible rot found");
             // A failed search is cached as 0, so the error is printed only once per quad.
-            rots.Add(quad, 0);
+            rots.Add(key, 0);
             return 0;
         }
 
