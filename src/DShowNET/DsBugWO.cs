@@ -52,8 +52,12 @@ namespace DShowNET
             // The runtime wrapper holds its own reference, so the one returned by CoCreateInstance
             // is released next, and the returned wrapper keeps the object alive.
             object comObject = EnterpriseServicesHelper.WrapIUnknownWithComObject(ptrIf);
-            // release unmanaged reference to the COM object
+            // release unmanaged references to the COM object
             Marshal.Release(ptrIf);
+            if (pManaged != IntPtr.Zero)
+            {
+                Marshal.Release(pManaged);
+            }
             return comObject;
         }
     }
