@@ -47,7 +47,7 @@ namespace Ceville
 						filename,
 						System.Text.Encoding.UTF8));
 				// The add-on file has the same path with ".add" in place of the last extension. If
-				// it is missing, doc2 stays empty, its FirstChild is null and no add-on scripts
+				// it is missing, doc2 stays empty, its DocumentElement is null and no add-on scripts
 				// are merged.
 				string filename2 = filename.Substring(
                         0,
@@ -119,7 +119,7 @@ namespace Ceville
 		/// <summary>
 		/// Scans only the direct children of doc and returns the first one whose attribute equals
 		/// id exactly. A null doc yields null. Add-on boxes must therefore sit directly under the
-		/// add file's first node.
+		/// add file's root element.
 		/// </summary>
 		public XmlNode getNodeByAttribute(
             string attribute,
@@ -129,7 +129,8 @@ namespace Ceville
 			if (doc != null) {
 				XmlNode sc = doc.FirstChild;
 				while (sc != null) {
-					if (sc.Attributes[attribute] != null &&
+					if (sc.Attributes != null &&
+                        sc.Attributes[attribute] != null &&
                         sc.Attributes[attribute].Value.
                             Equals(id)) {
 						return sc;
@@ -196,7 +197,7 @@ namespace Ceville
                 string feedback = child.Attributes["feedback" + langSuffix] != null && child.Attributes["feedback" + langSuffix].Value.Trim().Length > 0 ?
                     child.Attributes["feedback" + langSuffix].Value : null;
 
-                XmlNode boxScript = getNodeByAttribute("id", id, doc2.FirstChild);
+                XmlNode boxScript = getNodeByAttribute("id", id, doc2.DocumentElement);
 					
 				Box box = new Box(id, character, script, feedback, repetetive);
 				XmlNode boxChild = child.FirstChild;
@@ -267,23 +268,23 @@ namespace Ceville
 								
 								// Eliminate in-text comments
 								if (!keepInTextComments) {
-									// Removes each span from the first '[' through the first ']'.
+									// Removes each span from the first '[' through the first ']' after it.
 									// "Hi [laughs] there" becomes "Hi  there", and the inner
 									// double space is left.
 									while (
                                         lineText.Contains("[") &&
-                                        lineText.Contains("]")) {
+                                        lineText.IndexOf("]", lineText.IndexOf("[")) >= 0) {
 										string cutOut =
                                             lineText.Substring(
                                                 0,
                                                 lineText.
                                                     IndexOf("["));
 										if (lineText.Length >
-                                            lineText.IndexOf("]")) {
+                                            lineText.IndexOf("]", lineText.IndexOf("["))) {
 											cutOut += lineText.
                                                 Substring(
                                                     lineText.
-                                                        IndexOf("]") +
+                                                        IndexOf("]", lineText.IndexOf("[")) +
                                                     1);
 										}
 										lineText = cutOut;
