@@ -72,7 +72,7 @@ namespace Ceville.GameObjects
         }
 
 		/// <summary>
-		/// The id is lowercased; Get and Destroy key idObject by the string exactly as passed.
+		/// The id is lowercased; Get and Destroy lowercase it before keying idObject as well.
 		/// </summary>
 		private GameObject(string id)
 		{
@@ -91,6 +91,7 @@ namespace Ceville.GameObjects
 		{
 			GameObject result;
 			
+			id = id.ToLower();
 			// Creates and registers the object on first request, so Get never returns null.
 			if(idObject.TryGetValue(id,out result))
 				return result;
@@ -279,6 +280,7 @@ namespace Ceville.GameObjects
 		public static void Destroy(string id)
 		{
             List<IFacet> disposeAll = new List<IFacet>();
+            id = id.ToLower();
             GameObject gameObject = GameObject.Get(id);
             Dictionary<Type, IFacet> dict;
             if (idTypeFacet.TryGetValue(id, out dict))
