@@ -74,10 +74,11 @@ namespace Ceville.GameObjects {
                 return active;
             }
             set {
+                if (value == false)
+                    ClearFixation();
                 active = value;
                 welteren.SetActive(active);
                 if (active == false) {
-                    ClearFixation();
                     welteren.MTargets = new TargetOfInterest[0];
                     welteren.LooseCurrentInterest();
                 }
@@ -130,12 +131,12 @@ namespace Ceville.GameObjects {
         }
 
         /// <summary>
-        /// A null source gives an empty array. Null entries, and null results from the converter,
+        /// A null source gives an empty list. Null entries, and null results from the converter,
         /// are skipped, so the result may be shorter than the source.
         /// </summary>
         private static IList<T> ConvertAll<S,T>(IList<S> source, Converter<S,T> converter) {
             if (source == null)
-                return new T[0];
+                return new List<T>();
             List<T> result = new List<T>(source.Count);
             foreach (S instance in source) {
                 if (instance != null) {
