@@ -128,10 +128,9 @@ namespace Ceville.GameObjects
         }
 
         /// <summary>
-        /// Transforms only the min and max corners of the picking box and adds the animated root
-        /// bone's offset, rotated by the node orientation. It then sorts each axis again. Example:
-        /// box (-1,0,-1)-(1,2,1) turned 180° about Y gives corners (1,0,1) and (-1,2,-1), which
-        /// sort back to (-1,0,-1)-(1,2,1). Returns null when unplaced.
+        /// Transforms all eight corners of the picking box and adds the animated root bone's
+        /// offset, rotated by the node orientation, to the enclosing box. Example: box
+        /// (-1,0,-1)-(1,2,1) turned 180° about Y stays (-1,0,-1)-(1,2,1). Returns null when unplaced.
         /// </summary>
         public AxisAlignedBox WorldBoundingBox
         {
@@ -145,22 +144,24 @@ namespace Ceville.GameObjects
                     rootbonemove = sceneNode.Orientation.ToRotationMatrix()*
                         (entity.Skeleton.RootBone.WorldPosition - entity.Skeleton.RootBone.InitialPosition);
                 }
-                Vector3 worldMin = trans * boundingBox.Minimum + rootbonemove;
-                Vector3 worldMax = trans * boundingBox.Maximum + rootbonemove;
+                AxisAlignedBox world = new AxisAlignedBox(
+                    boundingBox.Minimum.x, boundingBox.Minimum.y, boundingBox.Minimum.z,
+                    boundingBox.Maximum.x, boundingBox.Maximum.y, boundingBox.Maximum.z);
+                world.Transform(trans);
                 AxisAlignedBox ret = new AxisAlignedBox(
-                    Math.Min(worldMin.x, worldMax.x),
-                    Math.Min(worldMin.y, worldMax.y),
-                    Math.Min(worldMin.z, worldMax.z),
-                    Math.Max(worldMin.x, worldMax.x),
-                    Math.Max(worldMin.y, worldMax.y),
-                    Math.Max(worldMin.z, worldMax.z));
+                    world.Minimum.x + rootbonemove.x,
+                    world.Minimum.y + rootbonemove.y,
+                    world.Minimum.z + rootbonemove.z,
+                    world.Maximum.x + rootbonemove.x,
+                    world.Maximum.y + rootbonemove.y,
+                    world.Maximum.z + rootbonemove.z);
                 return ret;
             }
         }
 
         /// <summary>
-        /// Uses the same corner transform as WorldBoundingBox and returns the midpoint. Unlike it,
-        /// this throws when unplaced.
+        /// Transforms the min and max corners and returns their midpoint, the box centre. Unlike
+        /// WorldBoundingBox, this throws when unplaced.
         /// </summary>
         public Vector3 LookAtPoint
         {
