@@ -142,11 +142,11 @@ namespace Ceville.GameObjects
             }
             set
             {
-                // Every live particle is set to exactly the new position, not shifted by the
-                // change.
+                // Every live particle is shifted by the change, so the cloud keeps its shape.
+                Vector3 delta = value - sceneNode.Position;
                 for (uint i = 0; i < particleSystem.NumParticles; i++)
                 {
-                    particleSystem.GetParticle(i).position = value;
+                    particleSystem.GetParticle(i).position += delta;
                 }
                 sceneNode.Position = value;
             }
