@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.IO;
 
@@ -151,7 +152,7 @@ namespace Ceville
 
 		public void WriteToDisk()
 		{
-			// changed is set only by the indexer setter, and Modified only by pending entries.
+			// changed is set only by the indexer setter and Unset, and Modified only by pending entries.
 			// Loading defaults sets neither, so defaults alone are never written.
 			if (!changed && !Modified)
 			{
@@ -256,7 +257,10 @@ namespace Ceville
 			{
 				sectionToKeyToValue.Add(section, dict = new Dictionary<string,string>());
 			}
-			dict.Remove(key);
+			if (dict.Remove(key))
+			{
+				changed = true;
+			}
 			foreach (IGenericAccessor accessor in accessors.Values)
 			{
 				accessor.ClearCachedValue(section, key);
@@ -360,7 +364,7 @@ namespace Ceville
 				{
 					return accessor as IIniFileAccessor<float>;
 				}
-				return As<float>(delegate(string s) { return float.Parse(s); });
+				return As<float>(delegate(string s) { return float.Parse(s, CultureInfo.InvariantCulture); });
 			}
 		}
 
@@ -496,7 +500,8 @@ namespace Ceville
 				{
 					// This setter clears this accessor's cache entry as well. The typed value is
 					// then put back, but only into a section this view has already cached.
-					parent[section, key] = value.ToString();
+					string[] array = (object)value as string[];
+					parent[section, key] = array != null ? string.Join(",", array) : Convert.ToString(value, CultureInfo.InvariantCulture);
 					Dictionary<string, T> dict;
 					if (!parsedData.TryGetValue(section, out dict))
 					{
