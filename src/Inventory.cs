@@ -687,7 +687,7 @@ namespace Ceville
             try
             {
                 globalAccessHandles = (string[])info.GetValue ("globalAccessHandles", typeof(string[]));
-                foreach (string handle in globalAccessHandles)
+                foreach (string handle in globalAccessHandles ?? new string[0])
                 {
                     // Each handle makes this inventory reachable from Python under that name.
                     Python.Instance.Set (handle, this);
