@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
@@ -118,7 +119,7 @@ namespace Ceville {
             Mogre.LogManager.Singleton.LogMessage("Load shared dialog & scripts");
             foreach (string file in Ogre.Sorted(Directory.GetFiles(
                 Path.Combine("shared", "dialogue"), "*.som"))) {
-                if (Path.GetExtension(file) == ".add") continue;   // yes, the file extension for additional compile info is .add.som
+                if (file.EndsWith(".add.som", StringComparison.OrdinalIgnoreCase)) continue;   // yes, the file extension for additional compile info is .add.som
                 if (Path.GetExtension(file) == ".xml") continue;
                 if (Path.GetFileName(file).StartsWith(".")) continue;
                 Python.Instance.Load(file);
@@ -130,7 +131,7 @@ namespace Ceville {
             Mogre.LogManager.Singleton.LogMessage("Load location's dialog & scripts");
             try {
                 foreach (string file in Ogre.Sorted(Directory.GetFiles(Path.Combine(name, "dialogue"), "*.som"))) {
-                    if (Path.GetExtension(file) == ".add") continue;   // yes, the file extension for additional compile info is .add.som
+                    if (file.EndsWith(".add.som", StringComparison.OrdinalIgnoreCase)) continue;   // yes, the file extension for additional compile info is .add.som
                     if (Path.GetExtension(file) == ".xml") continue;
                     if (Path.GetFileName(file).StartsWith(".")) continue;
                     Python.Instance.Load(file);
@@ -202,11 +203,11 @@ namespace Ceville {
                         Vector3 scale = Vector3.UNIT_SCALE;
                         try {
                             if (p.Length >= 4)
-                                position = new Vector3(float.Parse(p[1]), float.Parse(p[2]), float.Parse(p[3]));
+                                position = new Vector3(float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture), float.Parse(p[3], CultureInfo.InvariantCulture));
                             if (p.Length >= 8)
-                                orientation = new Quaternion(float.Parse(p[4]), float.Parse(p[5]), float.Parse(p[6]), float.Parse(p[7]));
+                                orientation = new Quaternion(float.Parse(p[4], CultureInfo.InvariantCulture), float.Parse(p[5], CultureInfo.InvariantCulture), float.Parse(p[6], CultureInfo.InvariantCulture), float.Parse(p[7], CultureInfo.InvariantCulture));
                             if (p.Length >= 11)
-                                scale = new Vector3(float.Parse(p[8]), float.Parse(p[9]), float.Parse(p[10]));
+                                scale = new Vector3(float.Parse(p[8], CultureInfo.InvariantCulture), float.Parse(p[9], CultureInfo.InvariantCulture), float.Parse(p[10], CultureInfo.InvariantCulture));
                         }
                         catch (Exception e) { Console.WriteLine("Error during Location.LoadAllLevelMeshes: Could not parse data\r\n" + e.ToString()); }
 
@@ -980,10 +981,10 @@ namespace Ceville {
 
             try {
                 CameraSpline.CameraNode cn = new CameraSpline.CameraNode();
-                cn.PanningTime = float.Parse(parameters[0].Trim());
+                cn.PanningTime = float.Parse(parameters[0].Trim(), CultureInfo.InvariantCulture);
                 ParsePositionOrientation(parameters.GetEnumerator(), 1, out cn.Position,
                     out cn.Orientation);
-                cn.FOVy = new Radian(float.Parse(parameters[8].Trim()));
+                cn.FOVy = new Radian(float.Parse(parameters[8].Trim(), CultureInfo.InvariantCulture));
                 return cn;
             }
             catch (Exception) { Console.WriteLine("ERROR: " + definitionFile + " line " + linecount + ": Could not parse element of node: '" + nodeString + "'"); return null; }
@@ -998,7 +999,7 @@ namespace Ceville {
                 string posY = (string)enumerator.Current;
                 enumerator.MoveNext();
                 string posZ = (string)enumerator.Current;
-                position = new Vector3(float.Parse(posX), float.Parse(posY), float.Parse(posZ));
+                position = new Vector3(float.Parse(posX, CultureInfo.InvariantCulture), float.Parse(posY, CultureInfo.InvariantCulture), float.Parse(posZ, CultureInfo.InvariantCulture));
 
                 enumerator.MoveNext();
                 posX = (string)enumerator.Current;
@@ -1009,7 +1010,7 @@ namespace Ceville {
                 enumerator.MoveNext();
                 string posW = (string)enumerator.Current;
 
-                orientation = new Quaternion(float.Parse(posX), float.Parse(posY), float.Parse(posZ), float.Parse(posW));
+                orientation = new Quaternion(float.Parse(posX, CultureInfo.InvariantCulture), float.Parse(posY, CultureInfo.InvariantCulture), float.Parse(posZ, CultureInfo.InvariantCulture), float.Parse(posW, CultureInfo.InvariantCulture));
                 orientation.Normalise();
             }
             catch (Exception e) {
@@ -1046,23 +1047,23 @@ namespace Ceville {
             sb.Write("\r\n");
         }
         public static void SerializeCameraNode(TextWriter sb, CameraSpline.CameraNode cameraNode) {
-            sb.Write(cameraNode.PanningTime);
+            sb.Write(cameraNode.PanningTime.ToString(CultureInfo.InvariantCulture));
             sb.Write(SPLIT_CHARS_PARAMETER[0]);
-            sb.Write(cameraNode.Position[0]);
+            sb.Write(cameraNode.Position[0].ToString(CultureInfo.InvariantCulture));
             sb.Write(SPLIT_CHARS_PARAMETER[0]);
-            sb.Write(cameraNode.Position[1]);
+            sb.Write(cameraNode.Position[1].ToString(CultureInfo.InvariantCulture));
             sb.Write(SPLIT_CHARS_PARAMETER[0]);
-            sb.Write(cameraNode.Position[2]);
+            sb.Write(cameraNode.Position[2].ToString(CultureInfo.InvariantCulture));
             sb.Write(SPLIT_CHARS_PARAMETER[0]);
-            sb.Write(cameraNode.Orientation.w);
+            sb.Write(cameraNode.Orientation.w.ToString(CultureInfo.InvariantCulture));
             sb.Write(SPLIT_CHARS_PARAMETER[0]);
-            sb.Write(cameraNode.Orientation.x);
+            sb.Write(cameraNode.Orientation.x.ToString(CultureInfo.InvariantCulture));
             sb.Write(SPLIT_CHARS_PARAMETER[0]);
-            sb.Write(cameraNode.Orientation.y);
+            sb.Write(cameraNode.Orientation.y.ToString(CultureInfo.InvariantCulture));
             sb.Write(SPLIT_CHARS_PARAMETER[0]);
-            sb.Write(cameraNode.Orientation.z);
+            sb.Write(cameraNode.Orientation.z.ToString(CultureInfo.InvariantCulture));
             sb.Write(SPLIT_CHARS_PARAMETER[0]);
-            sb.Write(cameraNode.FOVy.ValueRadians);
+            sb.Write(cameraNode.FOVy.ValueRadians.ToString(CultureInfo.InvariantCulture));
         }
 
         public static Location LoadLocationState(byte[] gameState, IronPython.Runtime.PythonDictionary status) {
