@@ -377,7 +377,7 @@ namespace Ceville
 						}
 						
 						float audiomarker;
-						if (float.TryParse(lineElements[0], out audiomarker) == true)
+						if (float.TryParse(lineElements[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out audiomarker) == true)
 						{
 							audiomarkers.Add(
 							new KeyValuePair<float, string>(audiomarker, lineElements[1])
