@@ -56,6 +56,15 @@ namespace Ceville.Menu
         public void DisposeControl(IMenuControl control)
         {
             controls.Remove(control);
+            updatingControls.Remove(control);
+            if (mouseCapture == control)
+            {
+                mouseCapture = null;
+            }
+            if (keyboardFocus == control)
+            {
+                keyboardFocus = null;
+            }
             control.Dispose();
         }
 
