@@ -83,6 +83,7 @@ namespace Ceville.Menu
 			if (gpp != null) {
 				gpp.Dispose();
 				gpp = null;
+				alpha = -1;
 			}
 		}
 
