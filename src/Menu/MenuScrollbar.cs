@@ -141,7 +141,7 @@ namespace Ceville.Menu
                     index = value;
                 }
 
-		        sliderMarker.Top = sliderMarkerMinY + ( index * segmentHeight );
+		        sliderMarker.Top = sliderMarkerMinY + ( count <= 1 ? 0 : index * segmentHeight );
 
                 if( indexChangedEvent != null )
                 {
