@@ -177,7 +177,7 @@ namespace Ceville.Menu
 
 		private void UpdateLabel()
 		{
-			text.Caption = caption + " - " + itemLabels[index].ToString();
+			text.Caption = itemLabels.Count > 0 ? caption + " - " + itemLabels[index].ToString() : caption;
 		}
 
 		public void SetItems(System.Collections.IList items)
@@ -189,7 +189,14 @@ namespace Ceville.Menu
 				itemLabels.Add(item);
 			}
 			UpdateSegmentWidth();
-			Index = 0;
+			bool changed = index != 0;
+			index = 0;
+			sliderMarker.Left = sliderMarkerMinX;
+			UpdateLabel();
+			if (changed && indexChangedEvent != null)
+			{
+				indexChangedEvent(this, index);
+			}
 		}
 
 		private void UpdateSegmentWidth()
