@@ -1661,6 +1661,8 @@ namespace Ceville {
 				if (sound != null) {
 					sound.Stop();
 					sound.Dispose();
+					if (sound == currentLineSound)
+						currentLineSound = null;
 				}
 			}
 			catch (Exception e) {
