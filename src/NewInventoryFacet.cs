@@ -244,7 +244,7 @@ namespace Ceville
                 }
                 else
                 {
-                    SetShadowColor(1, 1, 1, 0.35f);
+                    Ogre.SetColour(result, new ColourValue(1, 1, 1, 0.35f), null);
                 }
                 return result;
             }
@@ -287,7 +287,7 @@ namespace Ceville
 
             // The shadow starts at alpha 0.35, the same as after Leave.
             SHADOW_FACTOR = 1.0f;
-            SetShadowColor(1, 1, 1, 0.35f);
+            Ogre.SetColour(result, new ColourValue(1, 1, 1, 0.35f), null);
             if (!sANormalShadow)
                 SHADOW_FACTOR = 1.1f;
 
