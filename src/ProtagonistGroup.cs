@@ -68,13 +68,16 @@ namespace Ceville
         public void SetInventory(Inventory inventory)
         {
             this.inventory = inventory;
-            if (protagonistGroups.CurrentGroup == this)
+            if (inventory != null)
             {
-                inventory.Show();
-            }
-            else
-            {
-                inventory.Hide();
+                if (protagonistGroups.CurrentGroup == this)
+                {
+                    inventory.Show();
+                }
+                else
+                {
+                    inventory.Hide();
+                }
             }
             protagonistGroups.UpdateGroupPictures();
         }
