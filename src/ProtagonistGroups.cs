@@ -94,6 +94,7 @@ namespace Ceville
                 throw new Exception("Invalid call: Can only be destroyed if this is not the current group");
             group.Destroy();
             protagonistGroups.Remove(group);
+            disabledGroups.Remove(group);
             UpdateGroupPictures();
         }
 
