@@ -4,6 +4,8 @@ namespace Ceville
 {
     public class Randomizer
     {
+        private static readonly Random sharedRand = new Random();
+
         public Randomizer()
         {
             
@@ -11,9 +13,8 @@ namespace Ceville
 
         public int RandomInt(int low,int high)
         {
-            Random rand = new Random();
             // Next treats high as exclusive, so results run from low to high - 1.
-            int j = rand.Next(low, high);
+            int j = sharedRand.Next(low, high);
 
             return j;
 
