@@ -192,7 +192,7 @@ namespace Ceville
                     if (details)
                         Console.Write(attempt + (lines > 1 ? "-" + (attempt + lines - 1) : "") + " (constricted)");
 
-                    return new Vector2(x1, attempt * lineHeight);
+                    return new Vector2(x1, (j == -1 ? attempt - lines + 1 : attempt) * lineHeight);
                 }
             }
 
