@@ -464,6 +464,11 @@ namespace Ceville.Sound
                 }
 
                 EffectWrapper wrapper = new EffectWrapper(path ?? basePath, shortname, ending, type, loop, volumeFactor, seek, lineEffect);
+                if (wrapper.Finished)
+                {
+                    wrapper.Dispose();
+                    return null;
+                }
                 return wrapper;
             }
             catch (Exception e)
