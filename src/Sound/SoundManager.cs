@@ -88,6 +88,7 @@ namespace Ceville.Sound
 
             Sound sound = PlayEffect(id, filename, volume);
             if (sound == null) return null;
+            sound.Seek(seek);
             return sound;
         }
 
