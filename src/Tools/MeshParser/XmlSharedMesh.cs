@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using Mogre;
 using System.Xml;
+using System.Globalization;
 
 namespace Ceville.Tools.MeshParser
 {
@@ -76,7 +77,7 @@ namespace Ceville.Tools.MeshParser
                     }
 
                     // A missing attribute becomes 0, since Convert turns a null string into zero.
-                    mVertices[ mPositionCount - 1 ].Position = new Vector3( Convert.ToSingle( lReader.GetAttribute( "x" ) ), Convert.ToSingle( lReader.GetAttribute( "y" ) ), Convert.ToSingle( lReader.GetAttribute( "z" ) ) );
+                    mVertices[ mPositionCount - 1 ].Position = new Vector3( Convert.ToSingle( lReader.GetAttribute( "x" ), CultureInfo.InvariantCulture ), Convert.ToSingle( lReader.GetAttribute( "y" ), CultureInfo.InvariantCulture ), Convert.ToSingle( lReader.GetAttribute( "z" ), CultureInfo.InvariantCulture ) );
                 }
                 else if ( ( lReader.NodeType == XmlNodeType.Element ) && ( lReader.LocalName == "normal" ) ) { // normal
                     mNormalCount++; 
@@ -84,7 +85,7 @@ namespace Ceville.Tools.MeshParser
                         mVertices.Add( new XmlVertex( mNormalCount - 1 ) );
                     }
 
-                    mVertices[ mNormalCount - 1 ].Normal = new Vector3( Convert.ToSingle( lReader.GetAttribute( "x" ) ), Convert.ToSingle( lReader.GetAttribute( "y" ) ), Convert.ToSingle( lReader.GetAttribute( "z" ) ) );
+                    mVertices[ mNormalCount - 1 ].Normal = new Vector3( Convert.ToSingle( lReader.GetAttribute( "x" ), CultureInfo.InvariantCulture ), Convert.ToSingle( lReader.GetAttribute( "y" ), CultureInfo.InvariantCulture ), Convert.ToSingle( lReader.GetAttribute( "z" ), CultureInfo.InvariantCulture ) );
                 }
                 else if ( ( lReader.NodeType == XmlNodeType.Element ) && ( lReader.LocalName == "texcoord" ) && ( lReader.AttributeCount == 2 ) ) {
                     mTextureCoordinateCount++;
@@ -92,7 +93,7 @@ namespace Ceville.Tools.MeshParser
                         mVertices.Add( new XmlVertex( mTextureCoordinateCount - 1 ) );
                     }
 
-                    mVertices[ mTextureCoordinateCount - 1 ].TextureCoordinates = new Vector2( Convert.ToSingle( lReader.GetAttribute( "u" ) ), Convert.ToSingle( lReader.GetAttribute( "v" ) ) );
+                    mVertices[ mTextureCoordinateCount - 1 ].TextureCoordinates = new Vector2( Convert.ToSingle( lReader.GetAttribute( "u" ), CultureInfo.InvariantCulture ), Convert.ToSingle( lReader.GetAttribute( "v" ), CultureInfo.InvariantCulture ) );
                 }
                 else if ( ( lReader.NodeType == XmlNodeType.Element ) && ( lReader.LocalName == "submesh" ) ) {
                     mAllSubmeshes.Add( new XmlSubmesh() );
