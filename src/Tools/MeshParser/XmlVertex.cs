@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using Mogre;
 
@@ -44,13 +45,13 @@ namespace Ceville.Tools.MeshParser
             pXmlOutput.WriteWhitespace("\n\t\t\t\t");
             pXmlOutput.WriteStartElement("position");
             pXmlOutput.WriteStartAttribute("x");
-            pXmlOutput.WriteString(Convert.ToString(Position.x));
+            pXmlOutput.WriteString(Convert.ToString(Position.x, CultureInfo.InvariantCulture));
             pXmlOutput.WriteEndAttribute();
             pXmlOutput.WriteStartAttribute("y");
-            pXmlOutput.WriteString(Convert.ToString(Position.y));
+            pXmlOutput.WriteString(Convert.ToString(Position.y, CultureInfo.InvariantCulture));
             pXmlOutput.WriteEndAttribute();
             pXmlOutput.WriteStartAttribute("z");
-            pXmlOutput.WriteString(Convert.ToString(Position.z));
+            pXmlOutput.WriteString(Convert.ToString(Position.z, CultureInfo.InvariantCulture));
             pXmlOutput.WriteEndAttribute();
             pXmlOutput.WriteEndElement();
             //---------------------------
@@ -58,13 +59,13 @@ namespace Ceville.Tools.MeshParser
             pXmlOutput.WriteWhitespace("\n\t\t\t\t");
             pXmlOutput.WriteStartElement("normal");
             pXmlOutput.WriteStartAttribute("x");
-            pXmlOutput.WriteString(Convert.ToString(Normal.x));
+            pXmlOutput.WriteString(Convert.ToString(Normal.x, CultureInfo.InvariantCulture));
             pXmlOutput.WriteEndAttribute();
             pXmlOutput.WriteStartAttribute("y");
-            pXmlOutput.WriteString(Convert.ToString(Normal.y));
+            pXmlOutput.WriteString(Convert.ToString(Normal.y, CultureInfo.InvariantCulture));
             pXmlOutput.WriteEndAttribute();
             pXmlOutput.WriteStartAttribute("z");
-            pXmlOutput.WriteString(Convert.ToString(Normal.z));
+            pXmlOutput.WriteString(Convert.ToString(Normal.z, CultureInfo.InvariantCulture));
             pXmlOutput.WriteEndAttribute();
             pXmlOutput.WriteEndElement();
             //---------------------------
@@ -73,10 +74,10 @@ namespace Ceville.Tools.MeshParser
             pXmlOutput.WriteStartElement("texcoord");
             pXmlOutput.WriteStartAttribute("u");
             // The u and v attributes come from the x and y of TextureCoordinates.
-            pXmlOutput.WriteString(Convert.ToString(TextureCoordinates.x));
+            pXmlOutput.WriteString(Convert.ToString(TextureCoordinates.x, CultureInfo.InvariantCulture));
             pXmlOutput.WriteEndAttribute();
             pXmlOutput.WriteStartAttribute("v");
-            pXmlOutput.WriteString(Convert.ToString(TextureCoordinates.y));
+            pXmlOutput.WriteString(Convert.ToString(TextureCoordinates.y, CultureInfo.InvariantCulture));
             pXmlOutput.WriteEndAttribute();
             pXmlOutput.WriteEndElement();
             //---------------------------
