@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 using Mogre;
 
@@ -169,6 +170,12 @@ namespace Ceville.Video
 		
 		public void UnloadMovie()
 		{
+			if (dsdata.pControl != null)
+				dsdata.pControl.Stop();
+			if (dsdata.pGrabberF != null)
+				Marshal.ReleaseComObject(dsdata.pGrabberF);
+			if (dsdata.pGraph != null)
+				Marshal.ReleaseComObject(dsdata.pGraph);
 			dsdata.pGrabber = null;
 			dsdata.pGrabberF = null;
 			dsdata.pWindow = null;
