@@ -136,7 +136,7 @@ namespace Ceville
         {
             ViewportSceneTextContainer testToBeDestroyed = null;
             foreach (var vstc in shownContainers)
-                if (vstc.SceneTextContainer == facet)
+                if (vstc.WorldPositionFacet == facet)
                     testToBeDestroyed = vstc;
             if (testToBeDestroyed == null)
                 return;
@@ -430,14 +430,15 @@ namespace Ceville
 
             foreach (var vst in vstc.Texts)
             {
-                targetPosOnScreen.x = (float)Math.Floor(targetPosOnScreen.x + xCorrection * swidth) / swidth;
-                targetPosOnScreen.y = (float)Math.Floor(targetPosOnScreen.y + yCorrection * sheight) / sheight;
+                float relX = (float)Math.Floor(targetPosOnScreen.x + xCorrection * swidth) / swidth;
+                float relY = (float)Math.Floor(targetPosOnScreen.y + yCorrection * sheight) / sheight;
 
-                vst.Overlay.SetPosition(targetPosOnScreen.x, targetPosOnScreen.y);
-                vst.Overlay.Show();
+                vst.Overlay.SetPosition(relX, relY);
+                if (vst.Shown)
+                    vst.Overlay.Show();
 
                 // Texts are stacked top to bottom, each below the previous one by its height.
-                targetPosOnScreen.y = targetPosOnScreen.y + vst.Size.y;
+                targetPosOnScreen.y = targetPosOnScreen.y + vst.Size.y * sheight;
 
             }
 
@@ -513,7 +514,7 @@ namespace Ceville
                 string curWord = text.Substring(begin, end - begin);
                 float wordWidth = GetWordWidth(curWord, f, charHeight);
 
-                if (curWidth + wordWidth > maxRelLineWidth || (end < text.Length && (text[end] == '\r' || text[end] == '\n')))
+                if (curWidth + wordWidth > maxRelLineWidth || (text[begin] == '\r' || text[begin] == '\n'))
                 {
                     // The line count is checked before the line is closed, so the result never has
                     // more than maxLineCount lines. With 20, the marker is added once 19 lines
@@ -713,6 +714,7 @@ namespace Ceville
                         // Text is cleared so that UpdateText sees a change for any non-empty facet
                         // text and lays it out again.
                         vst.Text = string.Empty;
+                        vst.Shown = false;
                         vst.Overlay.Hide();
                     }
                     hackHidden = true;
@@ -732,6 +734,7 @@ namespace Ceville
                     return true;
                 }
 
+                hackHidden = false;
                 bool recomputePosition = WorldPosition == null || WorldPosition != WorldPositionFacet.Position;
 
                 bool recomputeSize = false;
