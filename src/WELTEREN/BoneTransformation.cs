@@ -75,6 +75,7 @@ namespace Ceville.WELTEREN
         public Matrix4 GetCurrentAnatomicalBoneToGlobalTransformation()
         {
             Matrix4 mat = GetParentToGlobalTransformation() *
+                          GetParentAnatomicalTransformation() *
                           GetCurrentBoneToParentTransformation();
             return mat;
         }
