@@ -150,7 +150,7 @@ namespace Ceville.WELTEREN {
 			SetBoneControl(active);
 		}
 
-		private bool bonesControlled = true;
+		private bool bonesControlled = false;
 		
 		protected void SetBoneControl(bool active) {
 			if(bonesControlled == active)
@@ -182,7 +182,7 @@ namespace Ceville.WELTEREN {
 				++eyesCount;
 			}
 			if(eyesCount == 0) {  // no eyes were found
-				return headPos;
+				return Vector3.ZERO;
 			} else {
 				return headPos - eyesPos / (float)eyesCount;
 			}
