@@ -68,7 +68,7 @@ namespace Ceville.WELTEREN
                 // angle = a * t^2
                 // speed = a * t
                 // 2 * angle / t = speed
-                speedOnCircle = angle / MCurrentSpeed;
+                speedOnCircle = 2.0f * angle / MCurrentSpeed;
                 accelerationOnCircle = -2.0f * angle / speedOnCircle / speedOnCircle;
 
                 MCurrentSpeed = MCurrentSpeed + accelerationOnCircle * dSeconds;
