@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.Reflection;
 using Ceville.Actions;
 using Ceville.GameObjects;
+using IronPython.Runtime;
 using Mogre;
 using Xunit;
 
@@ -161,6 +163,33 @@ namespace Ceville.Tests
 					" / default" }, texts);
 				Assert.Equal("Use the lever", hovered);
 			}
+		}
+
+		[Fact]
+		public void TheRailCamerasBlendWeightsAreThePointsPlaceInItsQuad()
+		{
+			// Corners 1 to 4 at (1,1), (0,1), (0,0) and (1,0): f runs along x and e along y.
+			PythonDictionary[] nodes = new PythonDictionary[4];
+			float[,] corners = { { 1, 1 }, { 0, 1 }, { 0, 0 }, { 1, 0 } };
+			for (int i = 0; i < 4; i++)
+			{
+				nodes[i] = new PythonDictionary();
+				nodes[i]["trigger"] = new Vector2(corners[i, 0], corners[i, 1]);
+			}
+			object[] args = { new Vector2(0.25f, 0.75f), nodes, 0, 0f, 0f };
+			typeof(CameraInterpolation).GetMethod("CalcParameters", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+			Assert.Equal(0.25, (float)args[3], 3);
+			Assert.Equal(0.75, (float)args[4], 3);
+		}
+
+		[Fact]
+		public void ALabelThatDoesNotFitMovesToFreeBandsAndStartsAtTheTopOne()
+		{
+			// Bands are 30 px high. The first label takes band 10 and its margin, band 11; a two
+			// band label at the same place goes up to bands 8 and 9.
+			ScreenLineCoordinator lines = new ScreenLineCoordinator(30, 1024, 768);
+			Assert.Equal(new Vector2(100, 300), lines.Coordinate(100, 300, 200, 30, false));
+			Assert.Equal(new Vector2(100, 240), lines.Coordinate(100, 300, 200, 60, false));
 		}
 	}
 }
