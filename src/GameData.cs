@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 
@@ -44,6 +45,50 @@ namespace Ceville
 		private const int MIN_AUTOSAVE_ID = 0;
 
 
+		/// <summary>
+		/// Reads a savegame into the types a game saves and no others: the game's own, Mogre's,
+		/// primitives, and the listed library types (generic arguments and array elements too).
+		/// </summary>
+		internal class SavegameBinder : SerializationBinder
+		{
+			private static readonly string[] LIBRARY_TYPES = {
+				"System.Object", "System.String", "System.DateTime", "System.Decimal", "System.Nullable`1", "System.Numerics.BigInteger",
+				"System.Collections.Generic.List`1", "System.Collections.Generic.Dictionary`2",
+				"System.Collections.Generic.KeyValuePair`2", "System.Collections.Generic.GenericEqualityComparer`1",
+				"System.Collections.Generic.ObjectEqualityComparer`1", "System.OrdinalComparer",
+				"IronPython.Runtime.PythonDictionary", "IronPython.Runtime.PythonList", "IronPython.Runtime.PythonTuple",
+				"IronPython.Runtime.Bytes", "IronPython.Runtime.EmptyDictionaryStorage", "IronPython.Runtime.StringDictionaryStorage",
+				"IronPython.Runtime.CommonDictionaryStorage", "IronPython.Runtime.CommonDictionaryStorage+NullValue",
+				"IronPython.Runtime.Types.CustomInstanceDictionaryStorage" };
+
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				Type type = Type.GetType(typeName + ", " + assemblyName, true);
+				if (!IsSaved(type))
+					throw new SerializationException("A savegame does not hold " + type.FullName);
+				return type;
+			}
+
+			private static bool IsSaved(Type type)
+			{
+				if (type.IsArray)
+					return IsSaved(type.GetElementType());
+				if (type.IsGenericType)
+				{
+					foreach (Type argument in type.GetGenericArguments())
+						if (!IsSaved(argument))
+							return false;
+					type = type.GetGenericTypeDefinition();
+				}
+				if (type.Assembly == typeof(GameData).Assembly || type.Assembly == typeof(Vector3).Assembly)
+					return true;
+				if (type.Assembly != typeof(object).Assembly && type.Assembly != typeof(System.Numerics.BigInteger).Assembly &&
+					type.Assembly != typeof(PythonDictionary).Assembly)
+					return false;
+				return type.IsPrimitive || Array.IndexOf(LIBRARY_TYPES, type.FullName) >= 0;
+			}
+		}
+
 		public int version;
 		public string savegameTitle;
 		public DateTime savegameTime;
@@ -65,6 +110,7 @@ namespace Ceville
 			try
 			{
 				BinaryFormatter formatter = new BinaryFormatter();
+				formatter.Binder = new SavegameBinder();
 				version = (int)formatter.Deserialize(f1);
 				if (version != CURRENT_VERSION )
 				{
@@ -256,6 +302,7 @@ namespace Ceville
 				using (var f1 = new FileStream(gamestateFilename, FileMode.Open, FileAccess.Read, FileShare.Read))
 				{
 					BinaryFormatter formatter = new BinaryFormatter();
+					formatter.Binder = new SavegameBinder();
 
 					var stub = new Stub();
 					stub.id = id;

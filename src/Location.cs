@@ -1071,6 +1071,7 @@ namespace Ceville {
             MainClass.SetLoadingState(LoadingInfo.State.Deserializing);
             MemoryStream ms = new MemoryStream(gameState, false);
             BinaryFormatter bf = new BinaryFormatter();
+            bf.Binder = new GameData.SavegameBinder();
             // version number
             int i = (int)bf.Deserialize(ms);
             // location de-serialization

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Ceville.GameObjects;
 using IronPython.Runtime;
@@ -116,6 +117,16 @@ namespace Ceville.Tests.Saves
 				}
 				Assert.Null(GameData.MakeStub(GameData.GetSavegamePath(302), 302));
 				Assert.Throws<Exception>(() => new GameData(302));
+
+				// A type that no game saves is refused while the file is read, not cast after it.
+				Directory.CreateDirectory(GameData.GetSavegamePath(303));
+				using (FileStream f = File.Create(Path.Combine(GameData.GetSavegamePath(303), GameData.SAVEGAME_FILENAME)))
+				{
+					BinaryFormatter formatter = new BinaryFormatter();
+					formatter.Serialize(f, GameData.CURRENT_VERSION);
+					formatter.Serialize(f, new Version(1, 0));
+				}
+				Assert.Throws<SerializationException>(() => new GameData(303));
 				Assert.Single(GameData.GetAllSavegameStubs(true));
 
 				GameData.Delete(301);
