@@ -996,8 +996,8 @@ namespace Ceville.Animation
             SetStatus(pAnimationName, pSpeedFactor, null, pMaxWeight);
         }
         /// <summary>
-        /// Ignored unless the animation is currently animated. The speed becomes pBaseSpeed or,
-        /// when that is null, the entry from the speed table.
+        /// Ignored unless the animation is currently animated. The speed becomes pSpeedFactor times
+        /// pBaseSpeed or, when that is null, times the entry from the speed table.
         /// </summary>
         public void SetStatus(string pAnimationName, float pSpeedFactor, float? pBaseSpeed, float pMaxWeight)
         {
@@ -1010,7 +1010,7 @@ namespace Ceville.Animation
                 return;
             if (pAnimationWrapper.CurrentlyAnimated == false)
                 return;
-            pAnimationWrapper.Speed = pBaseSpeed ?? Data.AnimationSpeeds.Float[this.mAssociatedEntity.Name, pAnimationName, 1f];
+            pAnimationWrapper.Speed = pSpeedFactor * (pBaseSpeed ?? Data.AnimationSpeeds.Float[this.mAssociatedEntity.Name, pAnimationName, 1f]);
             pAnimationWrapper.TargetWeight = pMaxWeight;
         }
         /// <summary>

@@ -65,8 +65,12 @@ namespace Ceville.Tests
 			{
 				Move walk = null, follower = null, run = null, edge = null;
 				int moves = 0;
+				float velocity = 0, speed = 0;
 				castle.Click(new Vector3(0, 0, -40))
 					.Then(() => (walk = Castle.MoveOf("ceville")) != null)
+					// Accelerating, the walk plays at the speed's share of its full speed.
+					.Then(() => (velocity = (float)Castle.Field(walk, "previousVelocity")) > 0 && velocity < 1
+						&& (speed = ((Animation.AnimationBlender)Castle.Field(walk, "blender"))["walk"].Speed) > 0)
 					.Then(() => follower = Castle.MoveOf("ambrosius"))
 					.Then(() => Castle.Mesh("ceville").Position.z < 80 && Footstep("stone"))
 					.Click(new Vector3(-200, 0, -40), twice: true)
@@ -80,6 +84,7 @@ namespace Ceville.Tests
 				castle.Play();
 				Assert.True(GameSession.ViewportShowsTheLocation);
 				Assert.Equal("walk", Castle.Field(walk, "animationName"));
+				Assert.Equal(velocity * Data.AnimationSpeeds.Float["ceville", "walk", 1f], speed, 4);
 				Assert.InRange(walk.Destination.z, -45, -35);
 				Assert.Equal(40, follower.KeepDistance);
 				Assert.Equal(-300, edge.PathEndPosition.x, 1);
