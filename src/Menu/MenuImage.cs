@@ -93,6 +93,7 @@ namespace Ceville.Menu
 			{
 				if (panel != null)
 				{
+					OverlayFacet.RemoveFromParentOverlay(panel);
 					OverlayManager.Singleton.DestroyOverlayElement(panel);
 					panel.Dispose();
 					panel = null;

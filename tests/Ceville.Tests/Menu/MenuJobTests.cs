@@ -47,6 +47,9 @@ namespace Ceville.Tests
 				Assert.Contains("width=" + mode[0] + "\nheight=" + mode[1] + "\ncolor_depth=" + mode[2] + "\n", written);
 				// The resolution waits for a restart: the notice is over the options page.
 				Assert.Equal(3, depthAfterOk);
+				// The tabs and pages closed took their images (Men/MI…) out of the overlays.
+				var inOverlays = (Dictionary<Mogre.OverlayElement, Mogre.Overlay>)typeof(GameObjects.OverlayFacet).GetField("parentOverlays", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+				Assert.DoesNotContain(inOverlays.Keys, e => e.IsDisposed && e.Name.StartsWith("Men/MI"));
 			}
 		}
 
