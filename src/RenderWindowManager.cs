@@ -285,7 +285,6 @@ namespace Ceville
 			NewGammaExponent = Data.Config.Float["graphic", "gamma_exponent", 1.2f];
 			if (OldGammaExponent == NewGammaExponent)
 				return;
-			OldGammaExponent = NewGammaExponent;
 			if (!mat.GetTechnique(0).GetPass(0).HasFragmentProgram)
 				return;
 
@@ -301,6 +300,7 @@ namespace Ceville
 			}
 
 			fparams.SetNamedConstant("uGammaExponent", new Vector3(NewGammaExponent, 0, 0));
+			OldGammaExponent = NewGammaExponent;
 			Console.WriteLine("Changed Gamma Exponent to : " + NewGammaExponent);
 		} 
 		#endregion
