@@ -152,12 +152,12 @@ namespace Ceville
         {
             int j = 1;
             // Searches outward on alternating sides at growing distance. From band 5 it tries 4,
-            // then 7, then 2, then 9, and so on.
+            // then 6, then 3, then 7, and so on.
             for (int i = 1; i < this.lineIndexer.Length * 2; i++)
             {
                 j *= -1;
 
-                int attempt = topIndex + j * i;
+                int attempt = topIndex + j * ((i + 1) / 2);
 
                 if (attempt < 0 || attempt >= this.lineIndexer.Length)
                     continue;

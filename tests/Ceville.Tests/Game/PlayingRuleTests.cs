@@ -190,6 +190,12 @@ namespace Ceville.Tests
 			ScreenLineCoordinator lines = new ScreenLineCoordinator(30, 1024, 768);
 			Assert.Equal(new Vector2(100, 300), lines.Coordinate(100, 300, 200, 30, false));
 			Assert.Equal(new Vector2(100, 240), lines.Coordinate(100, 300, 200, 60, false));
+
+			// Bands 9-10 and 11-12 taken: a label at band 10 goes two up, to band 8.
+			lines = new ScreenLineCoordinator(30, 1024, 768);
+			lines.Coordinate(100, 270, 200, 30, false);
+			lines.Coordinate(100, 330, 200, 30, false);
+			Assert.Equal(new Vector2(100, 240), lines.Coordinate(100, 300, 200, 30, false));
 		}
 	}
 }
