@@ -91,6 +91,20 @@ namespace Ceville.Tests.Saves
 			}
 		}
 
+		/// <summary>
+		/// A savegame file of the given slots, one after the other.
+		/// </summary>
+		static void Write(int id, params object[] slots)
+		{
+			Directory.CreateDirectory(GameData.GetSavegamePath(id));
+			using (FileStream f = File.Create(Path.Combine(GameData.GetSavegamePath(id), GameData.SAVEGAME_FILENAME)))
+			{
+				BinaryFormatter formatter = new BinaryFormatter();
+				foreach (object slot in slots)
+					formatter.Serialize(f, slot);
+			}
+		}
+
 		[Fact]
 		public void FileRoundTripAndVersionCheck()
 		{
@@ -108,24 +122,12 @@ namespace Ceville.Tests.Saves
 				Assert.True(read.secondsPlayed >= 120);
 
 				// Another version is neither listed nor loaded.
-				Directory.CreateDirectory(GameData.GetSavegamePath(302));
-				using (FileStream f = File.Create(Path.Combine(GameData.GetSavegamePath(302), GameData.SAVEGAME_FILENAME)))
-				{
-					BinaryFormatter formatter = new BinaryFormatter();
-					formatter.Serialize(f, GameData.CURRENT_VERSION + 1);
-					formatter.Serialize(f, "future");
-				}
+				Write(302, GameData.CURRENT_VERSION + 1, "future");
 				Assert.Null(GameData.MakeStub(GameData.GetSavegamePath(302), 302));
 				Assert.Throws<Exception>(() => new GameData(302));
 
 				// A type that no game saves is refused while the file is read, not cast after it.
-				Directory.CreateDirectory(GameData.GetSavegamePath(303));
-				using (FileStream f = File.Create(Path.Combine(GameData.GetSavegamePath(303), GameData.SAVEGAME_FILENAME)))
-				{
-					BinaryFormatter formatter = new BinaryFormatter();
-					formatter.Serialize(f, GameData.CURRENT_VERSION);
-					formatter.Serialize(f, new Version(1, 0));
-				}
+				Write(303, GameData.CURRENT_VERSION, new Version(1, 0));
 				Assert.Throws<SerializationException>(() => new GameData(303));
 				Assert.Single(GameData.GetAllSavegameStubs(true));
 
